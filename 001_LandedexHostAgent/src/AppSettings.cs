@@ -28,6 +28,18 @@ namespace Landedex.HostAgent
         }
         
         /// <summary>
+        /// Hyper-V work is only simulated when this is "true", so the agent runs where Hyper-V
+        /// does not.
+        /// </summary>
+        public static bool SimulationMode {
+            get
+            {
+                bool.TryParse(ApplicationSettings.GetSetting("SimulationMode"), out bool value);
+                return value;
+            }
+        }
+
+        /// <summary>
         /// Same parsing rule as above: a missing or malformed value reads as 0 rather than
         /// throwing.
         /// </summary>

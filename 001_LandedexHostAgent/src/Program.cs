@@ -7,6 +7,7 @@ using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace Landedex.HostAgent
 {
@@ -67,7 +68,7 @@ namespace Landedex.HostAgent
                         .UseUrls(apiUrl)
                         .ConfigureServices(services => services.AddAutofac())
                         .UseStartup<Startup>()
-                        .ConfigureLogging((context, logging) => {})
+                        .ConfigureLogging((context, logging) => logging.AddConsole())
                         .UseStartup<Startup>()
                         .UseShutdownTimeout(TimeSpan.FromSeconds(10));
                 });

@@ -65,6 +65,20 @@ namespace Landedex.HostAgent.HyperV
             await ExecutePowerShell(commandLine);
         }
 
+        public static async Task ExportVirtualMachine(string vmName, string snapshotPath, CancellationToken cancellationToken)
+        {
+            if (AppSettings.SimulationMode)
+            {
+                Trace.TraceInformation("[Hyper-V simulation for '{0}'] Exporting virtual machine to {1}", vmName, snapshotPath);
+                await Task.Delay(TimeSpan.FromSeconds(1));
+                Trace.TraceInformation("[Hyper-V simulation for '{0}'] Virtual machine exported", vmName);
+                return;
+            }
+
+            var commandLine = $@".\HyperV\export-vm.ps1 -vmName {QuotePowerShell(vmName)} -snapshotPath {QuotePowerShell(snapshotPath)}";
+            await ExecutePowerShell(commandLine);
+        }
+
         public static void AddKVPItems(string vmName, Dictionary<string, string> itemsToAdd)
         {
             if (AppSettings.SimulationMode)

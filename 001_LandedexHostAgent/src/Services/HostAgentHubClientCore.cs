@@ -90,11 +90,18 @@ namespace Landedex.HostAgent.Services {
                 _logger.LogInformation("Host Agent will try to reconnect in {0} seconds.", RECONNECT_INTERVAL.TotalSeconds);
 
                 // The returned task completes when the delay finishes, before the restart has run,
-                // so the connection is not held up. If StartConnection throws, the exception stays
-                // inside an unobserved task, the connection remains closed, and Closed is not
-                // raised again because it never opened.
+                // so the connection is not held up. A failed restart is tried again after the same
+                // interval, since Closed is not raised for a connection that never opened.
                 return Task.Delay(RECONNECT_INTERVAL).ContinueWith(async t => {
-                    await StartConnection();
+                    while (true) {
+                        try {
+                            await StartConnection();
+                            return;
+                        }
+                        catch {
+                            await Task.Delay(RECONNECT_INTERVAL);
+                        }
+                    }
                 });
             };
 

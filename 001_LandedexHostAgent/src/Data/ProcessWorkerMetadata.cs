@@ -1,0 +1,7 @@
+namespace Landedex.HostAgent.Data
+{
+    public class ProcessWorkerMetadata : WorkerMetadataBase
+    {
+        public int ProcessId { get; set; }
+    }
+}
