@@ -71,7 +71,7 @@ public class BuildService : IBuildService
 			return;
 		}
 
-        await _shell.Run(Context.JobConfiguration.BeforeBuildScripts, "before_build", logScripts: false);
+        await _shell.Run(Context.JobConfiguration.BeforeBuildScripts, "before_build", disableScriptEcho: true);
 
 		// The flag is only tested for null, so any stored value, not just "true", stops the
 		// MSBuild pipeline from running again on the same build state.
@@ -83,7 +83,7 @@ public class BuildService : IBuildService
             await BuildProjects();
             
             // Publish ASP.NET applications
-            await _shell.Run(Context.JobConfiguration.BeforePackageScripts, "before_package", logScripts: false);
+            await _shell.Run(Context.JobConfiguration.BeforePackageScripts, "before_package", disableScriptEcho: true);
 			// before_package scripts run after the solution build and before the first packaging
 			// step.
 			await PublishWebApplications();
@@ -110,7 +110,7 @@ public class BuildService : IBuildService
 
 		// Runs in every mode except none, including when the BuildRun flag skipped the msbuild
 		// pipeline.
-		await _shell.Run(Context.JobConfiguration.AfterBuildScripts, "after_build", logScripts: false);
+		await _shell.Run(Context.JobConfiguration.AfterBuildScripts, "after_build", disableScriptEcho: true);
 	}
 
 	/// <summary>

@@ -47,14 +47,14 @@ namespace Landedex.BuildAgent.Service
 
             if (Context.BuildCacheType == null)
             {
-                _console.WriteLine("Build cache is not configured for the build environment.", color: ConsoleColor.Yellow);
+                _console.WriteLine("Build cache is not configured for the build environment.", foregroundColor: ConsoleColor.Yellow);
                 return;
             }
 
             // Only a value of "true", in any casing, skips the restore.
             if (_contextService.GetTweakEnvironmentVariable("LANDEDEX_CACHE_SKIP_RESTORE", "false").Equals("true", StringComparison.OrdinalIgnoreCase))
             {
-                _console.WriteLine("LANDEDEX_CACHE_SKIP_RESTORE is set to 'true' - skipping cache restore", color: ConsoleColor.Yellow);
+                _console.WriteLine("LANDEDEX_CACHE_SKIP_RESTORE is set to 'true' - skipping cache restore", foregroundColor: ConsoleColor.Yellow);
                 return;
             }
 
@@ -75,7 +75,7 @@ namespace Landedex.BuildAgent.Service
                 {
                     if (!restoringPrinted)
                     {
-                        _console.WriteLine("Restoring build cache", color: ConsoleColor.Cyan);
+                        _console.WriteLine("Restoring build cache", foregroundColor: ConsoleColor.Cyan);
                         restoringPrinted = true;
                     }
 
@@ -103,7 +103,7 @@ namespace Landedex.BuildAgent.Service
                             try
                             {
                                 _console.Write($"\rCache '{cacheEntry.ItemPath}' - ");
-                                _console.WriteLine($"Invalidated as some dependencies ({String.Join(", ", cacheEntry.Dependencies)}) have changed", color: ConsoleColor.Yellow);
+                                _console.WriteLine($"Invalidated as some dependencies ({String.Join(", ", cacheEntry.Dependencies)}) have changed", foregroundColor: ConsoleColor.Yellow);
                                 foreach (var item in items)
                                 {
                                     bool isMultiCloudProvider = Context.BuildCacheType == "Rackspace" ||
@@ -132,7 +132,7 @@ namespace Landedex.BuildAgent.Service
                     {
                         await RestoreCacheItem(items, cacheEntry.ItemAbsolutePath);
                         _console.Write($"\rCache '{cacheEntry.ItemPath}' - ");
-                        _console.WriteLine("Restored", color: ConsoleColor.Green);
+                        _console.WriteLine("Restored", foregroundColor: ConsoleColor.Green);
                     }
                     catch (Exception ex)
                     {
@@ -154,17 +154,17 @@ namespace Landedex.BuildAgent.Service
 
             if (Context.BuildCacheType == null)
             {
-                _console.WriteLine("Build cache is not configured for the build environment.", color: ConsoleColor.Yellow);
+                _console.WriteLine("Build cache is not configured for the build environment.", foregroundColor: ConsoleColor.Yellow);
                 return;
             }
 
             if (_contextService.GetTweakEnvironmentVariable("LANDEDEX_CACHE_SKIP_SAVE", "false").Equals("true", StringComparison.OrdinalIgnoreCase))
             {
-                _console.WriteLine("LANDEDEX_CACHE_SKIP_SAVE is set to 'true' - skipping cache save", color: ConsoleColor.Yellow);
+                _console.WriteLine("LANDEDEX_CACHE_SKIP_SAVE is set to 'true' - skipping cache save", foregroundColor: ConsoleColor.Yellow);
                 return;
             }
 
-            _console.WriteLine("Updating build cache...", color: ConsoleColor.Cyan);
+            _console.WriteLine("Updating build cache...", foregroundColor: ConsoleColor.Cyan);
 
             string jobNameHash = GetJobNameHash();
             string platform = GetPlatformName();
@@ -232,7 +232,7 @@ namespace Landedex.BuildAgent.Service
                         {
                             await SaveCacheItem(jobNameHash, cacheEntry.ItemPathHash, cacheEntry.ItemPath, cacheEntry.ItemAbsolutePath, isDirectory, crc);
                             _console.Write($"\rCache '{cacheEntry.ItemPath}' - ");
-                            _console.WriteLine("Updated", color: ConsoleColor.Green);
+                            _console.WriteLine("Updated", foregroundColor: ConsoleColor.Green);
                         }
                         catch (Exception ex)
                         {
@@ -242,12 +242,12 @@ namespace Landedex.BuildAgent.Service
                     else
                     {
                         _console.Write($"\rCache '{cacheEntry.ItemPath}' - ");
-                        _console.WriteLine("Up to date", color: ConsoleColor.Gray);
+                        _console.WriteLine("Up to date", foregroundColor: ConsoleColor.Gray);
                     }
                 }
                 else
                 {
-                    _console.WriteLine($"Cache entry not found: {cacheEntry.ItemAbsolutePath}", color: ConsoleColor.Yellow);
+                    _console.WriteLine($"Cache entry not found: {cacheEntry.ItemAbsolutePath}", foregroundColor: ConsoleColor.Yellow);
                 }
             }
 
@@ -277,7 +277,7 @@ namespace Landedex.BuildAgent.Service
                         await WebTransferUtility.DeleteResource(groupItem.DeleteUrl, isMultiCloudProvider);
                     }
                     _console.Write($"\rCache '{group.Key}' - ");
-                    _console.WriteLine("Deleted", color: ConsoleColor.Gray);
+                    _console.WriteLine("Deleted", foregroundColor: ConsoleColor.Gray);
                 }
                 catch (Exception ex)
                 {

@@ -66,7 +66,7 @@ namespace Landedex.BuildAgent.Service
             await _shell.Run(new BuildScript()
             {
                 Script = $"source {venvActivate}"
-            }, printScript: true, extendingPsModules: false);
+            }, disableScriptEcho: false);
         }
     }
 }

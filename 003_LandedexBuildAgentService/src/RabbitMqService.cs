@@ -37,7 +37,7 @@ namespace Landedex.BuildAgent.Service
                 await _shell.Run(new BuildScript()
                 {
                     Script = "sudo systemctl start rabbitmq-server"
-                }, printScript: true, extendingPsModules: false);
+                }, disableScriptEcho: false);
             }
         }
     }

@@ -37,7 +37,7 @@ namespace Landedex.BuildAgent.Service
                 await _shell.Run(new BuildScript()
                 {
                     Script = "sudo systemctl start redis"
-                }, printScript: true, extendingPsModules: false);
+                }, disableScriptEcho: false);
             }
         }
     }

@@ -41,7 +41,7 @@ namespace Landedex.BuildAgent.Service
             await _shell.Run(new BuildScript()
             {
                 Script = $"rvm use {version}"
-            }, printScript: true, extendingPsModules: false);
+            }, disableScriptEcho: false);
         }
     }
 }
