@@ -1,0 +1,199 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Landedex.Tests.Support;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Landedex.Tests.BuildAgent
+{
+    /// <summary>
+    /// Jobs run by the build agent program against the server stand-in, on a repository the test
+    /// makes.
+    /// </summary>
+    public class BuildAgentJobTests : IAsyncLifetime
+    {
+        private StandInServer _server;
+        private readonly string _folder = Directory.CreateTempSubdirectory("build-agent-").FullName;
+        private string _repository;
+
+        public Task InitializeAsync()
+        {
+            _server = new StandInServer();
+            _repository = BuildAgentProcess.CreateRepository(Path.Combine(_folder, "repo"));
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync() => await _server.DisposeAsync();
+
+        private static object Script(string script, string language = "sh") => new { script, language };
+
+        private async Task<(JObject Job, int ExitCode, string Output)> RunJob(string workerId, object jobConfiguration, string mode = "Process",
+            IDictionary<string, string> environment = null, object extra = null)
+        {
+            var context = JObject.FromObject(new
+            {
+                jobId = "job-" + workerId,
+                jobName = "Job " + workerId,
+                projectSlug = "project-" + workerId,
+                buildVersion = "1.0.7",
+                buildNumber = 7,
+                repositoryScm = "git",
+                repositoryUrl = _repository,
+                repositoryBranch = "main",
+                jobConfiguration
+            });
+            if (extra != null) context.Merge(JObject.FromObject(extra));
+            await _server.SubmitJob(new { workerId, context });
+            var (exitCode, output) = await BuildAgentProcess.Run(_server.Url, workerId, Path.Combine(_folder, "home-" + workerId), mode, environment);
+            return (await _server.GetJob("job-" + workerId), exitCode, output);
+        }
+
+        [Fact]
+        public async Task JobRunsItsScriptsAndTheirApiCallsThroughToSuccess()
+        {
+            const string api = "api() { curl -sf -X \"$1\" -H 'Content-Type: application/json' \"$LANDEDEX_API_URL/api/$2\" -d \"$3\"; }\n";
+            var (job, exitCode, output) = await RunJob("w1", new
+            {
+                environmentVariables = new[]
+                {
+                    new { name = "SECRET", value = new { value = "t0ps3cret", isEncrypted = true } },
+                    new { name = "GREETING", value = new { value = "hello $(LANDEDEX_BUILD_VERSION)", isEncrypted = false } }
+                },
+                buildMode = "script",
+                testMode = "script",
+                deployMode = "script",
+                installScripts = new[] { Script("export FROM_INSTALL=yes; mkdir -p out && cd out") },
+                buildScripts = new[]
+                {
+                    Script("echo \"built in $(basename $PWD) $FROM_INSTALL $GREETING $SECRET\"; cat ../readme.txt; echo"),
+                    Script("$answer = 42; Write-Host \"pwsh $env:GREETING\"", "pwsh"),
+                    Script("Write-Host \"pwsh answer=$answer\"", "pwsh")
+                },
+                testScripts = new[]
+                {
+                    Script(api +
+                        "api POST tests '{\"testName\":\"t1\",\"outcome\":\"Running\"}'\n" +
+                        "api POST tests/batch '[{\"testName\":\"t2\",\"outcome\":\"Passed\"},{\"testName\":\"t3\",\"outcome\":\"Failed\"}]'\n" +
+                        "api PUT tests '{\"testName\":\"t1\",\"outcome\":\"Passed\",\"durationMilliseconds\":12}'\n" +
+                        "api PUT tests/batch '[{\"testName\":\"t3\",\"outcome\":\"Skipped\"}]'")
+                },
+                deployScripts = new[]
+                {
+                    Script(api +
+                        "api POST build/messages '{\"message\":\"note\",\"category\":\"Warning\",\"details\":\"d\"}'\n" +
+                        "api POST build/compilationmessages '{\"message\":\"CS0001\",\"category\":\"Error\",\"fileName\":\"'$PWD'/a.cs\",\"line\":3}'\n" +
+                        "api POST build/variables '{\"name\":\"FROM_API\",\"value\":\"set by api\"}'\n" +
+                        "api PUT build '{\"version\":\"2.0.0\",\"message\":\"changed\"}'\n" +
+                        "api POST environment-deployments '{\"environmentName\":\"staging\",\"deploymentSettings\":{\"region\":\"x\"}}'\n" +
+                        "echo data > art.txt\n" +
+                        "url=$(api POST artifacts '{\"path\":\"'$PWD'/art.txt\",\"name\":\"art\"}' | sed -E 's/.*\"uploadUrl\":\"([^\"]*)\".*/\\1/')\n" +
+                        "curl -sf -X PUT -T art.txt \"$url\"\n" +
+                        "api PUT artifacts '{\"fileName\":\"art.txt\",\"size\":5}'")
+                },
+                onBuildSuccessScripts = new[] { Script("echo \"after api: $FROM_API $LANDEDEX_BUILD_VERSION\"") }
+            });
+
+            Assert.True(exitCode == 0, output);
+            var console = job.Value<string>("console");
+            Assert.Equal("success", job.Value<string>("status"));
+            Assert.Contains("built in out yes hello 1.0.7 [secure]", console);
+            Assert.DoesNotContain("t0ps3cret", console);
+            Assert.Contains("second", console);
+            Assert.Contains("pwsh hello 1.0.7", console);
+            Assert.Contains("pwsh answer=42", console);
+            Assert.Contains("after api: set by api 2.0.0", console);
+            Assert.Contains("Build completed", console);
+
+            Assert.Equal(new[] { "t1:passed:12", "t2:passed:", "t3:skipped:" },
+                job["tests"].Select(t => $"{t["name"]}:{t["outcome"]}:{t["duration"]}").OrderBy(t => t));
+            Assert.Equal("warning", job["messages"].Single().Value<string>("category"));
+            Assert.Equal("out/a.cs", job["compilationMessages"].Single().Value<string>("fileName"));
+            Assert.Equal("error", job["compilationMessages"].Single().Value<string>("category"));
+            Assert.Equal("2.0.0", job["details"].Single().Value<string>("version"));
+            Assert.Equal("x", job["deployments"].Single()["settings"].Value<string>("region"));
+            Assert.Equal(5, job["artifacts"].Single().Value<long>("size"));
+            Assert.Equal("data\n", await new System.Net.Http.HttpClient().GetStringAsync(job["artifacts"].Single().Value<string>("url")));
+        }
+
+        [Fact]
+        public async Task FailingCommandFailsTheJobAndRunsTheFailureScripts()
+        {
+            var (job, _, output) = await RunJob("w2", new
+            {
+                buildMode = "script",
+                buildScripts = new[] { Script("echo before; false"), Script("echo never") },
+                onBuildErrorScripts = new[] { Script("echo on failure") },
+                onBuildFinishScripts = new[] { Script("echo on finish") }
+            });
+
+            var console = job.Value<string>("console");
+            Assert.True(job.Value<string>("status") == "failed", output);
+            Assert.Contains("Command exited with code 1", console);
+            Assert.DoesNotContain("never", console);
+            Assert.Contains("on failure", console);
+            Assert.Contains("on finish", console);
+            Assert.Contains("Build failed", console);
+        }
+
+        [Fact]
+        public async Task ExitZeroEndsTheBuildAsSuccessWithoutFinalizers()
+        {
+            var (job, _, _) = await RunJob("w3", new
+            {
+                buildMode = "script",
+                buildScripts = new[] { Script("echo stopping; exit 0"), Script("echo never") },
+                onBuildSuccessScripts = new[] { Script("echo never either") }
+            });
+
+            Assert.Equal("success", job.Value<string>("status"));
+            Assert.DoesNotContain("never", job.Value<string>("console"));
+        }
+
+        [Fact]
+        public async Task ProvidersModeDeploysToTheEnvironmentOnMatchingBranches()
+        {
+            var (job, _, output) = await RunJob("w6", new
+            {
+                deployMode = "providers",
+                deployments = new object[]
+                {
+                    new { provider = "Environment", onBranch = new[] { new { value = "/^ma/" } }, providerSettings = new[] { new { name = "environment", value = new { value = "production" } } } },
+                    new { provider = "Environment", onBranch = new[] { new { value = "release" } }, providerSettings = new[] { new { name = "environment", value = new { value = "never" } } } }
+                }
+            });
+
+            Assert.True(job.Value<string>("status") == "success", output);
+            Assert.Equal("production", job["deployments"].Single().Value<string>("environmentName"));
+        }
+
+        [Fact]
+        public async Task SourcesOnlyRunClonesTheTagAndExitsWithoutCompleting()
+        {
+            var (job, exitCode, output) = await RunJob("w4", new { }, environment: new Dictionary<string, string> { ["LANDEDEX_BUILD_AGENT_GET_SOURCES_ONLY"] = "true" },
+                extra: new { repositoryTag = "v1" });
+
+            Assert.True(exitCode == 0, output);
+            Assert.Equal("running", job.Value<string>("status"));
+            Assert.Equal("first", File.ReadAllText(Path.Combine(_folder, "home-w4", "projects", "project-w4", "readme.txt")));
+        }
+
+        [Fact]
+        public async Task DockerModeBakesTheImageAndDeletesTheBuildFolder()
+        {
+            var (job, _, output) = await RunJob("w5", new
+            {
+                environmentVariables = new[] { new { name = "LANDEDEX_BAKE_IMAGE", value = new { value = "image-1" } } },
+                buildMode = "script",
+                buildScripts = new[] { Script("test -f readme.txt") },
+                onImageBakeScripts = new[] { Script("echo baking") }
+            }, mode: "Docker");
+
+            Assert.True(job.Value<string>("status") == "success", output);
+            Assert.Equal("image-1", job.Value<string>("snapshot"));
+            Assert.Contains("baking", job.Value<string>("console"));
+            Assert.False(Directory.Exists(Path.Combine(_folder, "home-w5", "projects", "project-w5")));
+        }
+    }
+}
