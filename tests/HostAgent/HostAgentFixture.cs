@@ -28,9 +28,17 @@ namespace Landedex.Tests.HostAgent
         /// </summary>
         public string AgentScript { get; private set; }
 
+        /// <summary>
+        /// Where the command-line stand-ins of stubs/ (installed by stubs/install.sh) keep their
+        /// containers and VMs for these tests.
+        /// </summary>
+        public string StubsState { get; private set; }
+
         public async Task InitializeAsync()
         {
             Server = new StandInServer();
+            StubsState = Path.Combine(DataDir, "stubs");
+            Environment.SetEnvironmentVariable("LANDEDEX_STUBS_STATE", StubsState);
             AgentScript = Path.Combine(DataDir, "agent.sh");
             File.WriteAllText(AgentScript, "#!/bin/sh\necho \"mode=$LANDEDEX_BUILD_AGENT_MODE url=$LANDEDEX_URL worker=$LANDEDEX_WORKER_ID\"\nsleep 30\n");
             File.SetUnixFileMode(AgentScript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
@@ -40,7 +48,8 @@ namespace Landedex.Tests.HostAgent
                 "--LandeDex:LandeDexUrl=" + Server.Url,
                 "--LandeDex:DataDir=" + DataDir,
                 "--LandeDex:ManagementApiPort=" + Port,
-                "--LandeDex:DefaultJobStartTimeout=30"
+                "--LandeDex:DefaultJobStartTimeout=30",
+                "--LandeDex:SimulationMode=true"
             }).Build();
             await Host.StartAsync();
             await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, what: "host agent connection");

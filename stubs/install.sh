@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Puts the command-line stand-ins where the host agent and the build agent call them: prlctl and
+# vmrun at the fixed paths the worker libraries use, docker.exe and vmtoolsd on PATH.
+set -euo pipefail
+here="$(cd "$(dirname "$0")" && pwd)"
+chmod +x "$here"/docker/docker.exe "$here"/parallels/prlctl "$here"/vmware/vmrun "$here"/vmware/vmtoolsd
+ln -sf "$here/docker/docker.exe" /usr/local/bin/docker.exe
+ln -sf "$here/parallels/prlctl" /usr/local/bin/prlctl
+ln -sf "$here/vmware/vmrun" /usr/sbin/vmrun
+ln -sf "$here/vmware/vmtoolsd" /usr/local/bin/vmtoolsd
