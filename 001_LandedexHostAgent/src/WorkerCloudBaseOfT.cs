@@ -141,7 +141,10 @@ namespace Landedex.HostAgent
 
         /// <summary>
         /// Fills the worker's configuration from the settings; index counts the workers from 0.
+        /// Workers that read the settings themselves have none to fill.
         /// </summary>
-        protected abstract void Configure(TWorker worker, int index);
+        protected virtual void Configure(TWorker worker, int index)
+        {
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace Landedex.Tests.HostAgent
                 context = new
                 {
                     jobId = "cloud-job-" + cloudId,
-                    projectSlug = "cloud-" + cloudId,
+                    projectSlug = "cloud-" + cloudId + "-" + System.Guid.NewGuid().ToString("N"),
                     repositoryUrl = repository,
                     jobConfiguration = new { buildMode = "script", buildScripts = new[] { new { script = "echo \"built by $LANDEDEX_BUILD_AGENT_MODE\"; cat readme.txt" } } }
                 }
@@ -56,10 +56,13 @@ namespace Landedex.Tests.HostAgent
             return db.Workers.Where(w => w.CloudId == cloudId).ToArray();
         }
 
+        /// <summary>
+        /// A VM template whose guest starts the build agent, with a home folder of the test's.
+        /// </summary>
         private string Template(string folder, string boot)
         {
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "boot.sh"), boot);
+            File.WriteAllText(Path.Combine(folder, "boot.sh"), $"export HOME='{Path.Combine(_fixture.DataDir, "guest-home")}'\n" + boot);
             return folder;
         }
 

@@ -55,6 +55,17 @@ namespace Landedex.Tests.HostAgent
             await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, what: "host agent connection");
         }
 
+        /// <summary>
+        /// Stops the server and starts a new one, with no clouds or jobs, at the same address.
+        /// </summary>
+        public async Task RestartServer(TimeSpan downtime)
+        {
+            var url = Server.Url;
+            await Server.DisposeAsync();
+            await Task.Delay(downtime);
+            Server = new StandInServer(url);
+        }
+
         public T Resolve<T>() => Host.Services.GetRequiredService<ILifetimeScope>().Resolve<T>();
 
         public async Task DisposeAsync()

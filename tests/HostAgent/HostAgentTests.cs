@@ -118,5 +118,17 @@ namespace Landedex.Tests.HostAgent
             Assert.NotSame(cancelled, fresh);
             Assert.False(fresh.Task.IsCompleted);
         }
+
+        [Fact]
+        public async Task ReconnectsAndResyncsItsCloudsWhenTheServerComesBack()
+        {
+            await AddCloud(5, 1);
+            await StandInServer.Eventually(() => Task.FromResult(Rows(5).Length == 1), what: "worker of cloud 5");
+
+            // Down for longer than one reconnect attempt, and back with no clouds for this host.
+            await _fixture.RestartServer(TimeSpan.FromSeconds(12));
+            await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, 40, "reconnection");
+            await StandInServer.Eventually(() => Task.FromResult(Rows(5).Length == 0 && new HostAgentContext().Clouds.Find(5) == null), what: "cloud 5 removed");
+        }
     }
 }

@@ -17,9 +17,9 @@ namespace Landedex.Tests.Support
         private readonly WebApplication _app;
         private readonly HttpClient _http = new HttpClient();
 
-        public StandInServer()
+        public StandInServer(string url = null)
         {
-            Url = "http://127.0.0.1:" + FreePort();
+            Url = url ?? "http://127.0.0.1:" + FreePort();
             _app = Landedex.Stubs.Server.Program.Create(new[] { "--urls", Url });
             _app.StartAsync().GetAwaiter().GetResult();
         }

@@ -19,10 +19,6 @@ namespace Landedex.HostAgent.BuildAgentProcess
         {
             return new Worker(this, name, _logger);
         }
-
-        protected override void Configure(Worker worker, int index)
-        {
-        }
     }
 
     public class ProcessCloudSettings : CloudSettings

@@ -19,10 +19,6 @@ namespace Landedex.HostAgent.Docker
         {
             return new Worker(this, name, _logger);
         }
-
-        protected override void Configure(Worker worker, int index)
-        {
-        }
     }
 
     /// <summary>

@@ -20,10 +20,6 @@ namespace Landedex.HostAgent.VMware
         {
             return new Worker(this, name, _logger);
         }
-
-        protected override void Configure(Worker worker, int index)
-        {
-        }
     }
 
     public class VMwareCloudSettings : CloudSettings
