@@ -118,6 +118,25 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
+        public async Task MsbuildModeBuildsAndPublishesTheProjectWithItsCompilationMessages()
+        {
+            File.WriteAllText(Path.Combine(_repository, "App.csproj"),
+                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+            File.WriteAllText(Path.Combine(_repository, "Program.cs"), "int unused = 0;\nSystem.Console.WriteLine(\"hi\");\n");
+            BuildAgentProcess.Commit(_repository);
+
+            var (job, _, output) = await RunJob("w7", new { buildMode = "msbuild", configuration = new[] { new { value = "Release" } }, packageDotnetConsoleProjects = true });
+
+            Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
+            var message = job["compilationMessages"].Single();
+            Assert.Equal(("warning", "CS0219", "Program.cs", 1), (message.Value<string>("category"), message.Value<string>("details"), message.Value<string>("fileName"), message.Value<int>("line")));
+            var artifact = job["artifacts"].Single();
+            Assert.Equal("App.zip", artifact.Value<string>("fileName"));
+            var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await new System.Net.Http.HttpClient().GetByteArrayAsync(artifact.Value<string>("url"))));
+            Assert.Contains(zip.Entries, e => e.FullName == "App.dll");
+        }
+
+        [Fact]
         public async Task FailingCommandFailsTheJobAndRunsTheFailureScripts()
         {
             var (job, _, output) = await RunJob("w2", new

@@ -55,6 +55,12 @@ namespace Landedex.Tests.Support
             return folder;
         }
 
+        public static void Commit(string folder)
+        {
+            Git(folder, "add .");
+            Git(folder, "-c user.email=t@t -c user.name=t commit -qm change");
+        }
+
         private static void Git(string folder, string arguments)
         {
             using var process = Process.Start(new ProcessStartInfo("git", arguments) { WorkingDirectory = folder });
