@@ -137,6 +137,27 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
+        public async Task BuildCacheSavedByAJobIsRestoredInTheNextJobOfTheSameName()
+        {
+            var configuration = new
+            {
+                buildMode = "script",
+                cacheEntries = new[] { new { value = "deps -> readme.txt" } },
+                buildScripts = new[] { Script("cat deps/data.txt 2>/dev/null || (mkdir deps && echo from-first-job > deps/data.txt && echo created)") }
+            };
+            var cache = new { jobName = "cached", buildCacheType = "Landedex", buildCacheSize = 10 };
+
+            var (first, _, _) = await RunJob("w8", configuration, extra: cache);
+            var (second, _, output) = await RunJob("w9", configuration, extra: cache);
+
+            Assert.Contains("created", first.Value<string>("console"));
+            Assert.Contains("Cache 'deps' - Updated", first.Value<string>("console"));
+            Assert.True(second.Value<string>("status") == "success", output);
+            Assert.Contains("Cache 'deps' - Restored", second.Value<string>("console"));
+            Assert.Contains("from-first-job", second.Value<string>("console"));
+        }
+
+        [Fact]
         public async Task FailingCommandFailsTheJobAndRunsTheFailureScripts()
         {
             var (job, _, output) = await RunJob("w2", new
