@@ -121,11 +121,19 @@ namespace Landedex.Tests.BuildAgent
         public async Task MsbuildModeBuildsAndPublishesTheProjectWithItsCompilationMessages()
         {
             File.WriteAllText(Path.Combine(_repository, "App.csproj"),
-                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework></PropertyGroup></Project>");
+                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework><FileVersion>0.0.0.0</FileVersion></PropertyGroup></Project>");
             File.WriteAllText(Path.Combine(_repository, "Program.cs"), "int unused = 0;\nSystem.Console.WriteLine(\"hi\");\n");
             BuildAgentProcess.Commit(_repository);
 
-            var (job, _, output) = await RunJob("w7", new { buildMode = "msbuild", configuration = new[] { new { value = "Release" } }, packageDotnetConsoleProjects = true });
+            var (job, _, output) = await RunJob("w7", new
+            {
+                buildMode = "msbuild",
+                configuration = new[] { new { value = "Release" } },
+                packageDotnetConsoleProjects = true,
+                patchDotnetCsproj = true,
+                dotnetCsprojFile = "App.csproj",
+                dotnetCsprojFileVersionFormat = "{version}.{build}"
+            });
 
             Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
             var message = job["compilationMessages"].Single();
@@ -133,7 +141,9 @@ namespace Landedex.Tests.BuildAgent
             var artifact = job["artifacts"].Single();
             Assert.Equal("App.zip", artifact.Value<string>("fileName"));
             var zip = new System.IO.Compression.ZipArchive(new MemoryStream(await new System.Net.Http.HttpClient().GetByteArrayAsync(artifact.Value<string>("url"))));
-            Assert.Contains(zip.Entries, e => e.FullName == "App.dll");
+            var dll = Path.Combine(_folder, "App.dll");
+            System.IO.Compression.ZipFileExtensions.ExtractToFile(zip.Entries.Single(e => e.FullName == "App.dll"), dll);
+            Assert.Equal("1.0.7.7", System.Diagnostics.FileVersionInfo.GetVersionInfo(dll).FileVersion);
         }
 
         [Fact]
