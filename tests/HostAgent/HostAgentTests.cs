@@ -106,7 +106,7 @@ namespace Landedex.Tests.HostAgent
 
             // A message with nobody waiting is kept for the next wait.
             await Server.Send(HttpMethod.Post, "/api/workers/worker-b/decommission?snapshot=snap1");
-            await Task.Delay(1000);
+            await Task.Delay(2000);
             var kept = appHost.WorkerDecommissioned("worker-b", CancellationToken.None);
             Assert.Equal("snap1", await kept.Task.WaitAsync(TimeSpan.FromSeconds(1)));
 
