@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
 using Landedex.BuildAgent.Models;
+using Landedex.Utilities;
 
 namespace Landedex.BuildAgent.Service
 {

@@ -1,6 +1,7 @@
 using Autofac;
 using Landedex.BuildAgent.Models;
 using Landedex.Deploy;
+using Landedex.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Landedex.BuildAgent.Models;
+using Landedex.RemoteConsole;
 
 namespace Landedex.BuildAgent.Service
 {

@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Landedex.BuildAgent.Utilities;
 using Landedex.BuildAgent.Models;
+using Landedex.RemoteConsole;
 
 namespace Landedex.BuildAgent.Service
 {

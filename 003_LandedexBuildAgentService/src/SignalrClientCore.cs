@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.SignalR.Client;
 using Landedex.BuildAgent.Models;
+using Landedex.RemoteConsole;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Landedex.BuildAgent.Service

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Landedex.AspNet.SignalR.Client.Transports;
 using Landedex.BuildAgent.Models;
+using Landedex.RemoteConsole;
 using Microsoft.AspNet.SignalR.Client;
 using Microsoft.Extensions.Logging;
 

@@ -4,6 +4,7 @@ namespace Landedex.BuildAgent.Service.Controllers
     using System.Diagnostics;
     using System.Threading.Tasks;
     using Api;
+    using Landedex.Utilities;
     using Microsoft.AspNetCore.Mvc;
 
     public class BuildMessagesController : Controller

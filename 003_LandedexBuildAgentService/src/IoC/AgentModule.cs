@@ -1,5 +1,6 @@
 using Landedex.BuildAgent.Models;
 using Landedex.BuildAgent.Shells;
+using Landedex.BuildAgent.TestRunners;
 using Landedex.Deploy;
 using Landedex.Utilities;
 
