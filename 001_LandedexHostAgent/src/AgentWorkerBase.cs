@@ -36,10 +36,6 @@ namespace Landedex.HostAgent
 
         public string Name { get; }
 
-        protected abstract IAppHost AppHost { get; }
-
-        protected abstract int GetJobStartTimeout();
-
         /// <summary>
         /// Starts the job's build agent and records it in the metadata.
         /// </summary>
@@ -207,10 +203,10 @@ namespace Landedex.HostAgent
             {
                 LogInfo("Ready");
                 statusSignaled = true;
-                await AppHost.UpdateCloudAvailability(_cloud.Configuration.BuildCloudId, _cloud.GetAvailableWorkers(), _cloud.GetBusyWorkers());
+                await _cloud.AppHost.UpdateCloudAvailability(_cloud.Configuration.BuildCloudId, _cloud.GetAvailableWorkers(), _cloud.GetBusyWorkers());
             }
 
-            var tscRequestReceived = AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
+            var tscRequestReceived = _cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
             var winner = await Task.WhenAny(tscRequestReceived.Task, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
             _cancellationToken.ThrowIfCancellationRequested();
             if (winner != tscRequestReceived.Task)
@@ -246,13 +242,13 @@ namespace Landedex.HostAgent
         private async Task EnsureJobStarted()
         {
             var jobId = Metadata.JobId;
-            var remainingTime = Metadata.StatusUpdated.AddSeconds(GetJobStartTimeout()) - DateTime.Now;
+            var remainingTime = Metadata.StatusUpdated.AddSeconds(_cloud.GetJobStartTimeout()) - DateTime.Now;
             var timeoutMs = remainingTime.TotalMilliseconds > 0 ? Convert.ToInt32(remainingTime.TotalMilliseconds) : 0;
 
-            LogInfo("Waiting worker for {0} seconds to start job {1}...", GetJobStartTimeout(), jobId);
+            LogInfo("Waiting worker for {0} seconds to start job {1}...", _cloud.GetJobStartTimeout(), jobId);
 
-            var tscJobStarted = AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
-            var tscDecommissioned = AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+            var tscJobStarted = _cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
+            var tscDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
             using var waitCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
             var agentEnded = WaitForAgentEnd(waitCancellation.Token);
 
@@ -281,7 +277,7 @@ namespace Landedex.HostAgent
             string jobStatus;
             try
             {
-                jobStatus = await AppHost.GetJobStatus(jobId);
+                jobStatus = await _cloud.AppHost.GetJobStatus(jobId);
             }
             catch (Exception ex)
             {
@@ -296,7 +292,7 @@ namespace Landedex.HostAgent
             }
             else
             {
-                LogError("Job {0} has not started in {1} seconds (status '{2}'). Re-creating worker...", jobId, GetJobStartTimeout(), jobStatus);
+                LogError("Job {0} has not started in {1} seconds (status '{2}'). Re-creating worker...", jobId, _cloud.GetJobStartTimeout(), jobStatus);
                 await SetStatus(WorkerStatus.Recreate);
             }
         }
@@ -310,7 +306,7 @@ namespace Landedex.HostAgent
 
             if (remainingTime.TotalMilliseconds > 0)
             {
-                var tscDecommissioned = AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+                var tscDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
                 using var waitCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
                 var agentEnded = WaitForAgentEnd(waitCancellation.Token);
 
@@ -365,7 +361,7 @@ namespace Landedex.HostAgent
 
             if (updateCloudAvailability)
             {
-                await AppHost.UpdateCloudAvailability(_cloud.Configuration.BuildCloudId, _cloud.GetAvailableWorkers(), _cloud.GetBusyWorkers());
+                await _cloud.AppHost.UpdateCloudAvailability(_cloud.Configuration.BuildCloudId, _cloud.GetAvailableWorkers(), _cloud.GetBusyWorkers());
             }
         }
 

@@ -44,8 +44,6 @@ namespace Landedex.HostAgent
             _scope = scope;
         }
 
-        public IEnumerable<IWorkerCloud> Clouds => _clouds.Values;
-
         /// <summary>
         /// Resumes the stored clouds, then connects in the background, trying again until the
         /// server answers.

@@ -8,6 +8,13 @@ namespace Landedex.HostAgent
     {
         BuildCloudConfigurationModel Configuration { get; }
 
+        IAppHost AppHost { get; }
+
+        /// <summary>
+        /// How long a worker may take to start a job, in seconds.
+        /// </summary>
+        int GetJobStartTimeout();
+
         List<IWorker> Workers { get; }
 
         int GetAvailableWorkers();

@@ -91,7 +91,7 @@ namespace Landedex.Stubs.Server
                 var file = state.StoragePath(path);
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 using (var stream = File.Create(file)) await request.Body.CopyToAsync(stream);
-                state.Stored(path, new FileInfo(file).Length, request.Headers);
+                state.Stored(path, new FileInfo(file).Length);
                 return Results.Ok();
             });
             app.MapGet("/storage/{**path}", (string path) =>
@@ -235,7 +235,7 @@ namespace Landedex.Stubs.Server
         /// <summary>
         /// An upload to a cache URL makes the pending cache item real.
         /// </summary>
-        public void Stored(string path, long size, IHeaderDictionary headers)
+        public void Stored(string path, long size)
         {
             if (PendingCacheItems.TryRemove(path, out var item))
             {

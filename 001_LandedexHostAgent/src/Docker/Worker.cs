@@ -19,10 +19,6 @@ namespace Landedex.HostAgent.Docker
             this.cloud = cloud;
         }
 
-        protected override IAppHost AppHost => cloud.AppHost;
-
-        protected override int GetJobStartTimeout() => cloud.GetJobStartTimeout();
-
         protected override async Task StartAgent(HostAgentJobRequest job)
         {
             var imageName = (string.IsNullOrEmpty(job.ImageName) ? null : cloud.GetImagePath(job.ImageName)) ?? cloud.GetDefaultImagePath();

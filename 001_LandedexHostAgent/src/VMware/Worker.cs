@@ -23,10 +23,6 @@ namespace Landedex.HostAgent.VMware
             this.cloud = cloud;
         }
 
-        protected override IAppHost AppHost => cloud.AppHost;
-
-        protected override int GetJobStartTimeout() => cloud.GetJobStartTimeout();
-
         protected override async Task StartAgent(HostAgentJobRequest job)
         {
             var settings = cloud.Settings;
@@ -50,12 +46,12 @@ namespace Landedex.HostAgent.VMware
             await ActionHelpers.RetryActionAsync(() => VMwareWorker.CreateVirtualMachine(templatePath, snapshotName, Metadata.WorkerPath, Name, _cancellationToken), 3, 3000);
             await VMwareWorker.StartVirtualMachine(Metadata.WorkerPath, Metadata.DisplayUI, _cancellationToken);
 
-            var expiryTime = DateTime.Now.AddSeconds(GetJobStartTimeout());
+            var expiryTime = DateTime.Now.AddSeconds(cloud.GetJobStartTimeout());
             while (!await VMwareWorker.IsVirtualMachineStarted(Metadata.WorkerPath, _cancellationToken))
             {
                 if (DateTime.Now >= expiryTime)
                 {
-                    throw new TimeoutException($"Virtual machine has not started in {GetJobStartTimeout()} seconds.");
+                    throw new TimeoutException($"Virtual machine has not started in {cloud.GetJobStartTimeout()} seconds.");
                 }
                 await Task.Delay(TimeSpan.FromSeconds(1), _cancellationToken);
             }

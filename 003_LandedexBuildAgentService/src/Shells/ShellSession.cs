@@ -66,7 +66,7 @@ namespace Landedex.BuildAgent.Shells
                 }
 
                 var setup = new List<string>();
-                var variables = _context.EnvironmentVariables.Where(v => VariableName.IsMatch(v.Key)).ToDictionary(v => v.Key, v => v.Value);
+                var variables = JobVariables();
                 foreach (var variable in variables.Where(v => !_variables.TryGetValue(v.Key, out var old) || old != v.Value))
                 {
                     setup.Add(variable.Value == null ? RemoveVariable(variable.Key) : SetVariable(variable.Key, variable.Value));
@@ -112,7 +112,7 @@ namespace Landedex.BuildAgent.Shells
             }
 
             // The session starts with the agent's own environment and the job's variables.
-            _variables = _context.EnvironmentVariables.Where(v => VariableName.IsMatch(v.Key)).ToDictionary(v => v.Key, v => v.Value);
+            _variables = JobVariables();
             foreach (var variable in _variables)
             {
                 if (variable.Value == null) startInfo.Environment.Remove(variable.Key);
@@ -127,6 +127,14 @@ namespace Landedex.BuildAgent.Shells
         }
 
         private bool HideErrors { get; set; }
+
+        /// <summary>
+        /// The job's variables that a shell can hold; other names are left out.
+        /// </summary>
+        private Dictionary<string, string> JobVariables()
+        {
+            return _context.EnvironmentVariables.Where(v => VariableName.IsMatch(v.Key)).ToDictionary(v => v.Key, v => v.Value);
+        }
 
         private async Task<int> ReadUntilMarker(bool hideOutput)
         {
