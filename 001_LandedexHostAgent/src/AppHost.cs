@@ -52,7 +52,7 @@ namespace Landedex.HostAgent
         {
             foreach (var configuration in _appData.GetClouds())
             {
-                await AddOrUpdateCloud(configuration, false);
+                await Run("resuming cloud", () => AddOrUpdateCloud(configuration, false));
             }
 
             _ = Task.Run(Connect);
@@ -124,12 +124,12 @@ namespace Landedex.HostAgent
 
             foreach (var configuration in configurations)
             {
-                await AddOrUpdateCloud(configuration, true);
+                await Run("registering cloud", () => AddOrUpdateCloud(configuration, true));
             }
 
             foreach (var buildCloudId in _clouds.Keys.Except(configurations.Select(c => c.BuildCloudId)).ToList())
             {
-                await DeleteCloud(buildCloudId);
+                await Run("registering cloud", () => DeleteCloud(buildCloudId));
             }
         }
 
@@ -138,21 +138,29 @@ namespace Landedex.HostAgent
             await _cloudsSemaphore.WaitAsync();
             try
             {
+                var added = !_clouds.TryGetValue(configuration.BuildCloudId, out var cloud);
+                if (added)
+                {
+                    _logger.LogInformation("Adding {0} cloud {1} '{2}'", configuration.CloudType, configuration.BuildCloudId, configuration.Name);
+                    if (configuration.CloudType == null || !_scope.TryResolveKeyed(configuration.CloudType, out cloud))
+                    {
+                        _logger.LogError("Cloud {0} '{1}' has unknown type '{2}'", configuration.BuildCloudId, configuration.Name, configuration.CloudType);
+                        return;
+                    }
+                }
+                else
+                {
+                    _logger.LogInformation("Updating cloud {0} '{1}'", configuration.BuildCloudId, configuration.Name);
+                }
+
                 // The row goes first: every worker row refers to it.
                 if (save)
                 {
                     _appData.SaveCloud(configuration);
                 }
-
-                if (!_clouds.TryGetValue(configuration.BuildCloudId, out var cloud))
+                if (added)
                 {
-                    _logger.LogInformation("Adding {0} cloud {1} '{2}'", configuration.CloudType, configuration.BuildCloudId, configuration.Name);
-                    cloud = _scope.ResolveKeyed<IWorkerCloud>(configuration.CloudType);
                     _clouds[configuration.BuildCloudId] = cloud;
-                }
-                else
-                {
-                    _logger.LogInformation("Updating cloud {0} '{1}'", configuration.BuildCloudId, configuration.Name);
                 }
 
                 cloud.Start(configuration);
@@ -323,9 +331,12 @@ namespace Landedex.HostAgent
             };
         }
 
-        private void Run(string message, Func<Task> handler)
+        /// <summary>
+        /// Runs the handler in the background, logging its failure; awaiting the task waits for it.
+        /// </summary>
+        private Task Run(string message, Func<Task> handler)
         {
-            _ = Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 try
                 {

@@ -57,22 +57,25 @@ namespace Landedex.HostAgent
             Settings = configuration.Settings?.ToObject<TSettings>() ?? new TSettings();
 
             var names = Enumerable.Range(1, Math.Max(0, Settings.Workers)).Select(GetWorkerName).ToList();
+            var removed = new List<string>();
             lock (_workers)
             {
                 foreach (var worker in _workers.Where(w => !names.Contains(w.Name)).ToList())
                 {
                     worker.Delete();
                     _workers.Remove(worker);
+                    removed.Add(worker.Name);
                 }
 
-                // Rows of workers this cloud no longer has in memory, such as the ones left when
-                // the worker count went down while the agent was stopped.
+                // Rows of workers this cloud never had in memory, such as the ones left when the
+                // worker count went down while the agent was stopped.
                 using (var db = new Data.HostAgentContext())
                 {
                     foreach (var orphan in db.Workers.Where(w => w.CloudId == BuildCloudId).Select(w => w.WorkerName).ToList()
-                        .Where(name => !names.Contains(name)))
+                        .Where(name => !names.Contains(name) && !removed.Contains(name)))
                     {
                         CreateWorker(orphan).Delete();
+                        removed.Add(orphan);
                     }
                 }
 
@@ -96,9 +99,14 @@ namespace Landedex.HostAgent
                     }
                 }
             }
+
+            if (removed.Count > 0)
+            {
+                _ = UpdateAvailabilityWhenDeleted(removed);
+            }
         }
 
-        public async Task Delete()
+        public Task Delete()
         {
             lock (_workers)
             {
@@ -108,20 +116,29 @@ namespace Landedex.HostAgent
                 }
                 _workers.Clear();
             }
+            return UpdateAvailabilityWhenDeleted(null);
+        }
 
-            // Workers remove their machines and rows as their loops end.
+        /// <summary>
+        /// Workers remove their machines and rows as their loops end. Once the rows of the named
+        /// workers (all, for null) are gone, or after two minutes, the server is told the cloud's
+        /// availability, as the workers tell it when their status changes.
+        /// </summary>
+        private async Task UpdateAvailabilityWhenDeleted(List<string> names)
+        {
             var deadline = DateTime.UtcNow.AddMinutes(2);
             while (DateTime.UtcNow < deadline)
             {
                 using (var db = new Data.HostAgentContext())
                 {
-                    if (!db.Workers.Any(w => w.CloudId == BuildCloudId))
+                    if (!db.Workers.Any(w => w.CloudId == BuildCloudId && (names == null || names.Contains(w.WorkerName))))
                     {
-                        return;
+                        break;
                     }
                 }
                 await Task.Delay(500);
             }
+            await AppHost.UpdateCloudAvailability(BuildCloudId, GetAvailableWorkers(), GetBusyWorkers());
         }
 
         /// <summary>

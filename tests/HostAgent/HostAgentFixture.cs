@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Autofac;
+using Landedex.HostAgent.Data;
 using Landedex.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace Landedex.Tests.HostAgent
@@ -43,6 +48,12 @@ namespace Landedex.Tests.HostAgent
             File.WriteAllText(AgentScript, "#!/bin/sh\necho \"mode=$LANDEDEX_BUILD_AGENT_MODE url=$LANDEDEX_URL worker=$LANDEDEX_WORKER_ID\"\nsleep 30\n");
             File.SetUnixFileMode(AgentScript, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
+            await StartHostAgent();
+            await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, what: "host agent connection");
+        }
+
+        private Task StartHostAgent()
+        {
             Host = Landedex.HostAgent.Program.CreateWebHostBuilder(new[]
             {
                 "--LandeDex:LandeDexUrl=" + Server.Url,
@@ -50,9 +61,35 @@ namespace Landedex.Tests.HostAgent
                 "--LandeDex:ManagementApiPort=" + Port,
                 "--LandeDex:DefaultJobStartTimeout=30",
                 "--LandeDex:SimulationMode=true"
-            }).Build();
-            await Host.StartAsync();
-            await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, what: "host agent connection");
+            }).ConfigureLogging(logging => logging.AddProvider(new ErrorLog(Errors))).Build();
+            return Host.StartAsync();
+        }
+
+        /// <summary>
+        /// The errors the host agent logged.
+        /// </summary>
+        public ConcurrentQueue<string> Errors { get; } = new ConcurrentQueue<string>();
+
+        /// <summary>
+        /// Deletes every cloud, stops the host agent once their workers are gone, runs whileStopped
+        /// and starts a new host agent on the same database.
+        /// </summary>
+        public async Task RestartHostAgent(Action whileStopped)
+        {
+            foreach (var cloudId in Server.State.Clouds.Keys)
+            {
+                await Server.Send(HttpMethod.Delete, "/api/clouds/" + cloudId);
+            }
+            await StandInServer.Eventually(() =>
+            {
+                using var db = new HostAgentContext();
+                return Task.FromResult(!db.Workers.Any() && !db.Clouds.Any());
+            }, 60, "clouds deleted");
+            await Host.StopAsync();
+            Host.Dispose();
+            whileStopped();
+            Errors.Clear();
+            await StartHostAgent();
         }
 
         /// <summary>
@@ -73,6 +110,28 @@ namespace Landedex.Tests.HostAgent
             await Host.StopAsync();
             Host.Dispose();
             await Server.DisposeAsync();
+        }
+    }
+
+    public sealed class ErrorLog : ILoggerProvider, ILogger
+    {
+        private readonly ConcurrentQueue<string> _errors;
+
+        public ErrorLog(ConcurrentQueue<string> errors) => _errors = errors;
+
+        public ILogger CreateLogger(string categoryName) => this;
+
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel logLevel) => logLevel >= LogLevel.Error;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception, Func<TState, Exception, string> formatter)
+        {
+            if (IsEnabled(logLevel)) _errors.Enqueue(formatter(state, exception));
+        }
+
+        public void Dispose()
+        {
         }
     }
 

@@ -7,6 +7,7 @@ using Landedex.HostAgent;
 using Landedex.HostAgent.Data;
 using Landedex.Tests.Support;
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Landedex.Tests.HostAgent
@@ -91,7 +92,51 @@ namespace Landedex.Tests.HostAgent
             await Server.Send(HttpMethod.Put, "/api/clouds", new { buildCloudId = 3, name = "cloud3", cloudType = "Process", settings = new { workers = 1, agentPath = _fixture.AgentScript } });
             await StandInServer.Eventually(() => Task.FromResult(Rows(3).Length == 1), what: "one worker left");
             Assert.Equal("process-3-1", Rows(3).Single().WorkerName);
+            Assert.DoesNotContain(_fixture.Errors, e => e.Contains("Error terminating worker"));
             await Server.Send(HttpMethod.Delete, "/api/clouds/3");
+        }
+
+        private JObject ProcessCloud(int id, int workers) => JObject.FromObject(new { buildCloudId = id, name = "cloud" + id, cloudType = "Process", settings = new { workers, agentPath = _fixture.AgentScript } });
+
+        [Fact]
+        public async Task RegistrationThatFailedOnceLeavesNoConnectionAndAJobIsAssignedOnce()
+        {
+            // Settings that are not an object can't be read from the registration answer.
+            var broken = ProcessCloud(6, 2);
+            broken["settings"] = "broken";
+            await _fixture.RestartHostAgent(() => Server.State.Clouds[6] = broken);
+            await StandInServer.Eventually(() => Task.FromResult(_fixture.Errors.Any(e => e.Contains("Cannot connect to LandeDex"))), what: "failed registration");
+
+            // The next attempt registers the cloud, which the server changed without a message.
+            Server.State.Clouds[6] = ProcessCloud(6, 2);
+            await StandInServer.Eventually(() => Task.FromResult(Rows(6).Count(w => w.Status == WorkerStatus.Ready) == 2), what: "registered cloud");
+            Assert.Equal(1, (await Server.HostAgents()).Value<int>("connected"));
+
+            var job = await Server.SubmitJob(new { cloudId = 6, job = new { jobName = "once", jobTimeout = 5 }, context = new { } });
+            await StandInServer.Eventually(async () => (await Server.GetJob((string)job["jobId"])).Value<string>("hostConsole").Contains("mode=Process"), what: "started job");
+            await Task.Delay(2000);
+            Assert.Single(Rows(6), w => w.JobId == (string)job["jobId"]);
+            await Server.Send(HttpMethod.Delete, "/api/clouds/6");
+        }
+
+        [Fact]
+        public async Task StoredCloudOfUnknownTypeDoesNotStopTheOthers()
+        {
+            var unknown = JObject.FromObject(new { buildCloudId = 7, name = "cloud7", cloudType = "Kubernetes" });
+            await _fixture.RestartHostAgent(() =>
+            {
+                using var db = new HostAgentContext();
+                db.Clouds.Add(new Cloud { CloudId = 7, ConfigurationJson = unknown.ToString() });
+                db.Clouds.Add(new Cloud { CloudId = 8, ConfigurationJson = ProcessCloud(8, 1).ToString() });
+                db.SaveChanges();
+                Server.State.Clouds[7] = unknown;
+                Server.State.Clouds[8] = ProcessCloud(8, 1);
+            });
+
+            await StandInServer.Eventually(() => Task.FromResult(Rows(8).Any(w => w.Status == WorkerStatus.Ready)), what: "ready worker of the good cloud");
+            await StandInServer.Eventually(async () => (await Server.HostAgents()).Value<int>("connected") == 1, what: "registration");
+            await Server.Send(HttpMethod.Delete, "/api/clouds/8");
+            await Server.Send(HttpMethod.Delete, "/api/clouds/7");
         }
 
         [Fact]

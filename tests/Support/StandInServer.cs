@@ -26,6 +26,8 @@ namespace Landedex.Tests.Support
 
         public string Url { get; }
 
+        public Landedex.Stubs.Server.ServerState State => (Landedex.Stubs.Server.ServerState)_app.Services.GetService(typeof(Landedex.Stubs.Server.ServerState));
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

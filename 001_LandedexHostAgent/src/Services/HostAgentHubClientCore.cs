@@ -64,15 +64,16 @@ namespace Landedex.HostAgent.Services {
         /// Connect to the SignalR hub.
         /// </summary>
         /// <returns>A task that represents the operation</returns>
-        public Task Connect() {
+        public async Task Connect() {
             // The URL is read from the static AppSettings, not the injected _appSettings, while
             // the token below comes from the injected instance.
             string connectionUrl = AppSettings.LandeDexUrl ?? throw new ArgumentNullException("LandeDexUrl is not configured.", nameof(AppSettings.LandeDexUrl));
 
             // Connect builds a new HubConnection each time it is called and registers every
-            // handler on that connection, so a second call replaces the field and the earlier
-            // connection keeps its own handlers.
-            hubConnection = new HubConnectionBuilder()
+            // handler on that connection; the connection of an earlier attempt is disposed, so
+            // each message is handled once.
+            var earlier = hubConnection;
+            var connection = hubConnection = new HubConnectionBuilder()
                 .WithUrl(connectionUrl.TrimEnd('/') + "/HostAgentHub", options => {
                     // The header value is formed when the connection is built, so a token changed
                     // later in settings is not picked up until Connect runs again.
@@ -80,25 +81,36 @@ namespace Landedex.HostAgent.Services {
                 })
                 .AddNewtonsoftJsonProtocol()
                 .Build();
-
+            if (earlier != null) {
+                await earlier.DisposeAsync();
+            }
 
             // No automatic reconnect is configured on the builder, so this handler is what
             // restarts the connection after every close, retrying on the same HubConnection with
             // its handlers already registered.
             hubConnection.Closed += error => {
+                // A connection that was replaced or disconnected is not restarted.
+                if (connection != hubConnection) {
+                    return Task.CompletedTask;
+                }
                 _logger.LogWarning("Host Agent has been disconnected from LandeDex");
                 _logger.LogInformation("Host Agent will try to reconnect in {0} seconds.", RECONNECT_INTERVAL.TotalSeconds);
 
                 // The returned task completes when the delay finishes, before the restart has run,
                 // so the connection is not held up. A failed restart is tried again after the same
-                // interval, since Closed is not raised for a connection that never opened.
+                // interval, since Closed is not raised for a connection that never opened. One that
+                // opened but whose handler failed is stopped, and its Closed tries again.
                 return Task.Delay(RECONNECT_INTERVAL).ContinueWith(async t => {
-                    while (true) {
+                    while (connection == hubConnection) {
                         try {
                             await StartConnection();
                             return;
                         }
                         catch {
+                            if (connection.State != HubConnectionState.Disconnected) {
+                                await connection.StopAsync();
+                                return;
+                            }
                             await Task.Delay(RECONNECT_INTERVAL);
                         }
                     }
@@ -147,7 +159,7 @@ namespace Landedex.HostAgent.Services {
 
             // Every handler is registered before the connection starts, so no message received
             // right after the handshake is missed.
-            return StartConnection();
+            await StartConnection();
         }
 
         /// <summary>
@@ -182,10 +194,12 @@ namespace Landedex.HostAgent.Services {
         /// </summary>
         /// <returns>A task that represents the operation</returns>
         public Task Disconnect() {
-            // Stopping also raises Closed, and that handler schedules a reconnect 10 seconds
-            // later.
+            // Stopping also raises Closed; the connection is no longer this client's, so that
+            // handler does not restart it.
+            var connection = hubConnection;
+            hubConnection = null;
             var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-            return hubConnection.StopAsync(cts.Token);
+            return connection.StopAsync(cts.Token);
         }
 
         /// <summary>
