@@ -92,6 +92,9 @@ namespace Landedex.BuildAgent.Service
         configurationElem.Add(packageSourcesCredentialsElem);
       }
 
+      // NuGet refuses an http source that is not marked as allowed.
+      var allowHttp = Context.LandedexUrl.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ? new XAttribute("allowInsecureConnections", "true") : null;
+
       if (Context.NuGetAccountFeedId != null)
       {
         // SingleOrDefault throws if the file already has more than one source with this key. Each
@@ -107,7 +110,7 @@ namespace Landedex.BuildAgent.Service
         }
         packageSourcesElem.Add(new XElement("add",
           new XAttribute("key", LANDEDEX_ACCOUNT_FEED_NAME),
-          new XAttribute("value", $"{Context.LandedexUrl}/nuget/{Context.NuGetAccountFeedId}")));
+          new XAttribute("value", $"{Context.LandedexUrl}/nuget/{Context.NuGetAccountFeedId}"), allowHttp));
 
         var existingCredsEntry = packageSourcesCredentialsElem.Element(LANDEDEX_ACCOUNT_FEED_NAME);
         if (existingCredsEntry != null)
@@ -130,7 +133,7 @@ namespace Landedex.BuildAgent.Service
         }
         packageSourcesElem.Add(new XElement("add",
           new XAttribute("key", LANDEDEX_PROJECT_FEED_NAME),
-          new XAttribute("value", $"{Context.LandedexUrl}/nuget/{Context.NuGetProjectFeedId}")));
+          new XAttribute("value", $"{Context.LandedexUrl}/nuget/{Context.NuGetProjectFeedId}"), allowHttp));
 
         // Credentials for the project feed are written only for private repositories. For public
         // ones, any earlier credentials entry is left as it was.

@@ -28,7 +28,15 @@ namespace Landedex.BuildAgent.Service
                 .UseContentRoot(EnvironmentUtility.GetApplicationDirectory())
                 .Build();
 
-            await host.RunAsync();
+            try
+            {
+                await host.RunAsync();
+            }
+            catch (OperationCanceledException) when (Environment.ExitCode != 0)
+            {
+                // The agent failed and stopped the application while the web server was still
+                // starting; its exit code stands.
+            }
         }
 
         public static IHostBuilder CreateWebHostBuilder(string[] args)
@@ -68,7 +76,7 @@ namespace Landedex.BuildAgent.Service
                         .UseConfiguration(config)
                         .UseKestrel()
                         .UseUrls(apiUrl)
-                        .ConfigureLogging((context, logging) => logging.AddConsole())
+                        .ConfigureLogging((context, logging) => logging.AddConfiguration(config.GetSection("Logging")).AddConsole())
                         .UseStartup<Startup>()
                         .UseShutdownTimeout(TimeSpan.FromSeconds(10));
                 });

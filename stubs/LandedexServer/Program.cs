@@ -85,6 +85,8 @@ namespace Landedex.Stubs.Server
                 ["availability"] = JToken.FromObject(state.Availability)
             }));
 
+            NuGetFeed.Map(app, state);
+
             // Blob storage behind the artifact and cache URLs the hubs hand out.
             app.MapPut("/storage/{**path}", async (string path, HttpRequest request) =>
             {

@@ -147,6 +147,51 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
+        public async Task RestoreFindsAPackageOfTheAccountFeedWithTheWorkersCredentials()
+        {
+            File.WriteAllText(Path.Combine(_repository, "App.csproj"),
+                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup><ItemGroup><PackageReference Include=\"Feed.Lib\" Version=\"1.2.3\" /></ItemGroup></Project>");
+            BuildAgentProcess.Commit(_repository);
+            await _server.SubmitJob(new
+            {
+                workerId = "w10",
+                context = new
+                {
+                    jobId = "job-w10", projectSlug = "project-w10", repositoryUrl = _repository, repositoryBranch = "main", nuGetAccountFeedId = "account",
+                    jobConfiguration = new { configureNuGetAccountSource = true, buildMode = "script", buildScripts = new[] { Script("dotnet restore && ls ~/.nuget/packages/feed.lib") } }
+                }
+            });
+
+            var package = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(package, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                using (var nuspec = new StreamWriter(zip.CreateEntry("Feed.Lib.nuspec").Open()))
+                    nuspec.Write("<package><metadata><id>Feed.Lib</id><version>1.2.3</version><authors>t</authors><description>d</description></metadata></package>");
+                zip.CreateEntry("lib/netstandard2.0/_._");
+            }
+            var push = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, _server.Url + "/nuget/account/api/v2/package")
+            {
+                Content = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(package.ToArray()), "package", "Feed.Lib.nupkg" } }
+            };
+            push.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("nuget:w10")));
+            (await new System.Net.Http.HttpClient().SendAsync(push)).EnsureSuccessStatusCode();
+
+            var (_, output) = await BuildAgentProcess.Run(_server.Url, "w10", Path.Combine(_folder, "home-w10"));
+            var job = await _server.GetJob("job-w10");
+            Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
+            Assert.Contains("1.2.3", job.Value<string>("console"));
+        }
+
+        [Fact]
+        public async Task AgentThatFailsBeforeItsWebServerIsUpEndsWithExitCodeOne()
+        {
+            var (exitCode, output) = await BuildAgentProcess.Run(_server.Url, "", Path.Combine(_folder, "home-none"));
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("LANDEDEX_WORKER_ID are not set", output);
+        }
+
+        [Fact]
         public async Task BuildCacheSavedByAJobIsRestoredInTheNextJobOfTheSameName()
         {
             var configuration = new

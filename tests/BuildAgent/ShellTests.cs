@@ -47,6 +47,9 @@ namespace Landedex.Tests.BuildAgent
                 await bash.Execute("echo \"[${ADDED:-unset}] $PWD\"", false);
                 Assert.Contains($"[unset] {Path.GetTempPath().TrimEnd('/')}", writer.Text.ToString());
 
+                await bash.Execute("for i in 1 2; do echo out-$i; echo err-$i >&2; done", false);
+                Assert.Contains("out-1\nerr-1\nout-2\nerr-2\n", writer.Text.ToString());
+
                 var failed = await Assert.ThrowsAsync<ExecuteCommandException>(() => bash.Execute("echo partial; (exit 7)", false));
                 Assert.Equal(7, failed.ExitCode);
 

@@ -121,7 +121,8 @@ namespace Landedex.BuildAgent.Shells
             _directory = startInfo.WorkingDirectory;
 
             _process = Process.Start(startInfo);
-            // Errors are written in the same stream as the rest, in the order they came.
+            // Errors are written in the same stream as the rest, as they come; a shell that sends
+            // a script's errors to its output keeps their order with the output's.
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null && !HideErrors) _writer.Write(e.Data + "\n"); };
             _process.BeginErrorReadLine();
         }
