@@ -183,6 +183,46 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
+        public async Task StackPutsTheAskedVersionFirstOnPathAndFailsForOneNotInstalled()
+        {
+            // An installed node 7.1.0 in the version managers' folder (stubs/linux).
+            var state = Path.Combine(_folder, "stubs");
+            var bin = Directory.CreateDirectory(Path.Combine(state, "versions", "node", "7.1.0", "bin")).FullName;
+            File.WriteAllText(Path.Combine(bin, "node"), "#!/bin/sh\necho v7.1.0\n");
+            File.SetUnixFileMode(Path.Combine(bin, "node"), (UnixFileMode)0b111_101_101);
+
+            var (job, _, output) = await RunJob("w11", new
+            {
+                stacks = new[] { new { value = "node 7, go 0.1" } },
+                buildMode = "script",
+                buildScripts = new[] { Script("echo never") },
+                onBuildErrorScripts = new[] { Script("echo \"after: $(node --version)\"") }
+            }, environment: new Dictionary<string, string> { ["LANDEDEX_STUBS_STATE"] = state });
+
+            var console = job.Value<string>("console");
+            Assert.True(job.Value<string>("status") == "failed", output + console);
+            Assert.Contains("gvm: go version '0.1' is not installed", console);
+            Assert.Contains("after: v7.1.0", console);
+            Assert.DoesNotContain("never", console);
+        }
+
+        [Fact]
+        public async Task ServiceIsStartedForTheJobsScripts()
+        {
+            try
+            {
+                var (job, _, output) = await RunJob("w12", new { services = new[] { new { value = "redis" } }, buildMode = "script", buildScripts = new[] { Script("redis-cli ping") } });
+
+                Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
+                Assert.Contains("PONG", job.Value<string>("console"));
+            }
+            finally
+            {
+                System.Diagnostics.Process.Start("service", "redis-server stop").WaitForExit();
+            }
+        }
+
+        [Fact]
         public async Task AgentThatFailsBeforeItsWebServerIsUpEndsWithExitCodeOne()
         {
             var (exitCode, output) = await BuildAgentProcess.Run(_server.Url, "", Path.Combine(_folder, "home-none"));

@@ -15,7 +15,17 @@ namespace Landedex.BuildAgent.Shells
 
         protected override string FileExtension => ".sh";
 
-        protected override ProcessStartInfo CreateStartInfo() => new ProcessStartInfo("bash", "--noprofile --norc");
+        /// <summary>
+        /// A login shell, so what the worker's profile sets up, version managers among it, is
+        /// found as on a build image.
+        /// </summary>
+        protected override ProcessStartInfo CreateStartInfo() => new ProcessStartInfo("bash", "--login");
+
+        /// <summary>
+        /// The profile may set PATH anew, so the session's own PATH goes back in front of it.
+        /// </summary>
+        protected override string StartCommand(ProcessStartInfo startInfo) =>
+            startInfo.Environment.TryGetValue("PATH", out var path) ? $"export PATH={Quote(path)}:\"$PATH\"" : null;
 
         protected override string RunCommandFile(string path, string marker) =>
             $"source {Quote(path)} < /dev/null 2>&1; printf '%s %d %s\\n' '{marker}' $? \"$PWD\"";

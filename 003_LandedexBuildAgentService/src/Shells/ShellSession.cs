@@ -41,6 +41,11 @@ namespace Landedex.BuildAgent.Shells
         protected abstract ProcessStartInfo CreateStartInfo();
 
         /// <summary>
+        /// A command the session runs once when it starts, or null.
+        /// </summary>
+        protected virtual string StartCommand(ProcessStartInfo startInfo) => null;
+
+        /// <summary>
         /// The line that runs the command file in the session and then prints the marker, the
         /// exit code and the folder.
         /// </summary>
@@ -121,6 +126,11 @@ namespace Landedex.BuildAgent.Shells
             _directory = startInfo.WorkingDirectory;
 
             _process = Process.Start(startInfo);
+            var startCommand = StartCommand(startInfo);
+            if (startCommand != null)
+            {
+                _process.StandardInput.WriteLine(startCommand);
+            }
             // Errors are written in the same stream as the rest, as they come; a shell that sends
             // a script's errors to its output keeps their order with the output's.
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null && !HideErrors) _writer.Write(e.Data + "\n"); };
