@@ -69,7 +69,7 @@ namespace Landedex.Tests.BuildAgent
                 {
                     Script("echo \"built in $(basename $PWD) $FROM_INSTALL $GREETING $SECRET\"; cat ../readme.txt; echo"),
                     Script("$answer = 42; Write-Host \"pwsh $env:GREETING\"", "pwsh"),
-                    Script("Write-Host \"pwsh answer=$answer\"", "pwsh")
+                    Script("Write-Host \"pwsh answer=$answer cmd=$((Get-Command RunCmd).Name)\"", "pwsh")
                 },
                 testScripts = new[]
                 {
@@ -102,7 +102,7 @@ namespace Landedex.Tests.BuildAgent
             Assert.DoesNotContain("t0ps3cret", console);
             Assert.Contains("second", console);
             Assert.Contains("pwsh hello 1.0.7", console);
-            Assert.Contains("pwsh answer=42", console);
+            Assert.Contains("pwsh answer=42 cmd=RunCmd", console);
             Assert.Contains("after api: set by api 2.0.0", console);
             Assert.Contains("Build completed", console);
 
@@ -144,6 +144,41 @@ namespace Landedex.Tests.BuildAgent
             var dll = Path.Combine(_folder, "App.dll");
             System.IO.Compression.ZipFileExtensions.ExtractToFile(zip.Entries.Single(e => e.FullName == "App.dll"), dll);
             Assert.Equal("1.0.7.7", System.Diagnostics.FileVersionInfo.GetVersionInfo(dll).FileVersion);
+        }
+
+        [Fact]
+        public async Task AutoTestsReportEachResultThroughTheTestLogger()
+        {
+            // The stand-in logger's package, built with the solution, and the packages restored here.
+            var loggerFeed = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(BuildAgentProcess.AgentPath), "..", "..", "..", "..", "stubs", "TestLogger", "bin",
+                Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(BuildAgentProcess.AgentPath)))));
+            var packages = System.Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".nuget", "packages");
+            File.WriteAllText(Path.Combine(_repository, "Tests.csproj"), $@"<Project Sdk=""Microsoft.NET.Sdk"">
+  <PropertyGroup><TargetFramework>net10.0</TargetFramework><RestoreAdditionalProjectSources>{loggerFeed};{packages}</RestoreAdditionalProjectSources></PropertyGroup>
+  <ItemGroup>
+    <PackageReference Include=""Microsoft.NET.Test.Sdk"" Version=""18.0.1"" />
+    <PackageReference Include=""MSTest.TestAdapter"" Version=""3.11.1"" />
+    <PackageReference Include=""MSTest.TestFramework"" Version=""3.11.1"" />
+    <PackageReference Include=""Landedex.TestLogger"" Version=""1.0.0"" />
+  </ItemGroup>
+</Project>");
+            File.WriteAllText(Path.Combine(_repository, "UnitTests.cs"), @"using Microsoft.VisualStudio.TestTools.UnitTesting;
+[TestClass] public class UnitTests
+{
+    [TestMethod] public void Passes() => System.Console.WriteLine(""out"");
+    [TestMethod] public void Fails() => Assert.AreEqual(1, 2);
+}");
+            BuildAgentProcess.Commit(_repository);
+
+            var (job, _, output) = await RunJob("w13", new { buildMode = "msbuild", testMode = "auto" },
+                environment: new Dictionary<string, string> { ["NUGET_PACKAGES"] = Path.Combine(_folder, "packages") });
+
+            var tests = job["tests"].ToDictionary(t => t.Value<string>("name"));
+            Assert.True(tests.Count == 2, output + job.Value<string>("console"));
+            Assert.Equal(("passed", "MSTest", "out\n"), (tests["UnitTests.Passes"].Value<string>("outcome"), tests["UnitTests.Passes"].Value<string>("framework"), tests["UnitTests.Passes"].Value<string>("stdOut")));
+            Assert.Equal("failed", tests["UnitTests.Fails"].Value<string>("outcome"));
+            Assert.Contains("Assert.AreEqual failed", tests["UnitTests.Fails"].Value<string>("errorMessage"));
+            Assert.Equal("failed", job.Value<string>("status"));
         }
 
         [Fact]

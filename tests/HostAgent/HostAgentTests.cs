@@ -63,7 +63,7 @@ namespace Landedex.Tests.HostAgent
                 var expected = $"mode=Process url={Server.Url} worker={job["workerId"]}";
                 await StandInServer.Eventually(async () => (await Server.GetJob((string)job["jobId"])).Value<string>("hostConsole").Contains(expected), what: expected);
             }
-            Assert.Equal(new[] { WorkerStatus.StartingJob, WorkerStatus.StartingJob }, Rows(2).Select(w => w.Status));
+            await StandInServer.Eventually(() => Task.FromResult(Rows(2).All(w => w.Status == WorkerStatus.StartingJob)), what: "two workers starting jobs");
             Assert.Equal(2, Rows(2).Select(w => ((ProcessWorkerMetadata)w).ProcessId).Distinct().Count());
 
             // The server ends the first job: its worker ends the process and is ready again.
