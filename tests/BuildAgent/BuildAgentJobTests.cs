@@ -197,16 +197,9 @@ namespace Landedex.Tests.BuildAgent
                 }
             });
 
-            var package = new MemoryStream();
-            using (var zip = new System.IO.Compression.ZipArchive(package, System.IO.Compression.ZipArchiveMode.Create, true))
-            {
-                using (var nuspec = new StreamWriter(zip.CreateEntry("Feed.Lib.nuspec").Open()))
-                    nuspec.Write("<package><metadata><id>Feed.Lib</id><version>1.2.3</version><authors>t</authors><description>d</description></metadata></package>");
-                zip.CreateEntry("lib/netstandard2.0/_._");
-            }
             var push = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, _server.Url + "/nuget/account/api/v2/package")
             {
-                Content = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(package.ToArray()), "package", "Feed.Lib.nupkg" } }
+                Content = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(Package("Feed.Lib", "1.2.3")), "package", "Feed.Lib.nupkg" } }
             };
             push.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("nuget:w10")));
             (await new System.Net.Http.HttpClient().SendAsync(push)).EnsureSuccessStatusCode();
@@ -255,6 +248,46 @@ namespace Landedex.Tests.BuildAgent
             {
                 System.Diagnostics.Process.Start("service", "redis-server stop").WaitForExit();
             }
+        }
+
+        /// <summary>
+        /// A NuGet package with a .nuspec and an empty lib folder.
+        /// </summary>
+        private static byte[] Package(string id, string version)
+        {
+            var package = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(package, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                using (var nuspec = new StreamWriter(zip.CreateEntry(id + ".nuspec").Open()))
+                    nuspec.Write($"<package><metadata><id>{id}</id><version>{version}</version><authors>t</authors><description>d</description></metadata></package>");
+                zip.CreateEntry("lib/netstandard2.0/_._");
+            }
+            return package.ToArray();
+        }
+
+        [Fact]
+        public async Task ProvidersDeployThePushedArtifactAndFailOnAMissingSetting()
+        {
+            File.WriteAllBytes(Path.Combine(_repository, "Deployed.Lib.2.0.0.nupkg"), Package("Deployed.Lib", "2.0.0"));
+            BuildAgentProcess.Commit(_repository);
+            var feed = Directory.CreateDirectory(Path.Combine(_folder, "feed")).FullName;
+
+            var (job, _, output) = await RunJob("w14", new
+            {
+                buildMode = "script",
+                buildScripts = new[] { Script("curl -sf -H 'Content-Type: application/json' \"$LANDEDEX_API_URL/api/artifacts\" -d '{\"path\":\"'$PWD'/Deployed.Lib.2.0.0.nupkg\",\"name\":\"lib\"}'") },
+                deployMode = "providers",
+                deployments = new object[]
+                {
+                    new { provider = "NuGet", providerSettings = new[] { new { name = "Server", value = new { value = feed } }, new { name = "artifact", value = new { value = "lib" } } } },
+                    new { provider = "Webhook", providerSettings = new object[0] }
+                }
+            });
+
+            var console = job.Value<string>("console");
+            Assert.True(File.Exists(Path.Combine(feed, "Deployed.Lib.2.0.0.nupkg")), output + console);
+            Assert.Contains("Webhook deployment needs the \"url\" setting.", console);
+            Assert.Equal("failed", job.Value<string>("status"));
         }
 
         [Fact]

@@ -88,13 +88,14 @@ namespace Landedex.BuildAgent.Service.Controllers
             var context = _contextService.GetBuildContext();
             // The artifact is stored in the context before the backend call, so it stays recorded
             // even if that call fails.
-            context.AddOrUpdateArtifact(new BuildArtifactModel
+            var artifact = new BuildArtifactModel
             {
                 FileName = request.FileName, 
                 Name = request.Name, 
                 Path = request.Path,
                 Type = artifactType
-            });
+            };
+            context.AddOrUpdateArtifact(artifact);
             
             // The size is read from the local file, so Path must point to an existing file on the
             // agent.
@@ -102,6 +103,9 @@ namespace Landedex.BuildAgent.Service.Controllers
             // An empty string is passed as the storage type; the storage type from the context is
             // returned to the caller separately.
             var uploadUrl = await SignalrClient.AddArtifact(context.JobId, request.FileName, request.Name, artifactType.ToString(), "", size);
+            // Deployment providers read the artifact's size and URL from the context.
+            artifact.Size = size;
+            artifact.Url = uploadUrl;
 
             return new AddArtifactResponse { UploadUrl = uploadUrl, StorageType = context.ArtifactStorageType};
         }
