@@ -14,9 +14,11 @@ var app = builder.Build();
 var storage = builder.Configuration["storage"] ?? Path.Combine(Path.GetTempPath(), "landedex-deploy-targets-" + Guid.NewGuid().ToString("N"));
 string BaseUrl(HttpContext context) => $"{context.Request.Scheme}://{context.Request.Host}";
 
+string StoragePath(string[] path) => Path.Combine(storage, Path.Combine(path.Select(p => p.Replace("..", "_")).ToArray()));
+
 async Task<long> Store(Stream body, params string[] path)
 {
-    var file = Path.Combine(storage, Path.Combine(path.Select(p => p.Replace("..", "_")).ToArray()));
+    var file = StoragePath(path);
     Directory.CreateDirectory(Path.GetDirectoryName(file));
     using (var stream = File.Create(file)) await body.CopyToAsync(stream);
     return new FileInfo(file).Length;
@@ -24,7 +26,7 @@ async Task<long> Store(Stream body, params string[] path)
 
 IResult Stored(params string[] path)
 {
-    var file = Path.Combine(storage, Path.Combine(path.Select(p => p.Replace("..", "_")).ToArray()));
+    var file = StoragePath(path);
     return File.Exists(file) ? Results.File(file, "application/octet-stream") : Results.NotFound();
 }
 

@@ -37,10 +37,9 @@ namespace Landedex.Deploy.Aws
                 ? new AmazonS3Client(new BasicAWSCredentials(accessKeyId, settings.Required("S3", "secretAccessKey")), config)
                 : new AmazonS3Client(config);
 
-            var folder = settings.Optional("folder", "").Trim('/');
             foreach (var artifact in context.SelectArtifacts(settings))
             {
-                var key = folder.Length > 0 ? folder + "/" + artifact.FileName : artifact.FileName;
+                var key = settings.InFolder(artifact.FileName);
                 console.WriteLine($"Uploading {artifact.FileName} to s3://{bucket}/{key}");
                 await client.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = key, FilePath = await artifact.GetFile(cancellationToken) }, cancellationToken);
             }

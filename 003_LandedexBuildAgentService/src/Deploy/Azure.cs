@@ -31,10 +31,9 @@ namespace Landedex.Deploy.Azure
             var container = new BlobServiceClient(endpoint, credential).GetBlobContainerClient(settings.Required("Azure Blob", "container"));
             await container.CreateIfNotExistsAsync(cancellationToken: cancellationToken);
 
-            var folder = settings.Optional("folder", "").Trim('/');
             foreach (var artifact in context.SelectArtifacts(settings))
             {
-                var name = folder.Length > 0 ? folder + "/" + artifact.FileName : artifact.FileName;
+                var name = settings.InFolder(artifact.FileName);
                 console.WriteLine($"Uploading {artifact.FileName} to {container.Uri}/{name}");
                 await container.GetBlobClient(name).UploadAsync(await artifact.GetFile(cancellationToken), true, cancellationToken);
             }

@@ -17,7 +17,7 @@ namespace Landedex.Deploy
         public static string Required(this Dictionary<string, string> settings, string provider, string name)
         {
             var value = settings.Optional(name);
-            if (string.IsNullOrEmpty(value))
+            if (value == null)
             {
                 throw new ArgumentException($"{provider} deployment needs the \"{name}\" setting.");
             }
@@ -32,6 +32,15 @@ namespace Landedex.Deploy
         public static bool Flag(this Dictionary<string, string> settings, string name)
         {
             return "true".Equals(settings.Optional(name), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The file's path under the "folder" setting, or the file name alone when none is set.
+        /// </summary>
+        public static string InFolder(this Dictionary<string, string> settings, string fileName)
+        {
+            var folder = settings.Optional("folder", "").Trim('/');
+            return folder.Length > 0 ? folder + "/" + fileName : fileName;
         }
 
         /// <summary>

@@ -32,10 +32,9 @@ namespace Landedex.Deploy.Ftp
             }
             await client.Connect(cancellationToken);
 
-            var folder = "/" + settings.Optional("folder", "").Trim('/');
             foreach (var artifact in context.SelectArtifacts(settings))
             {
-                var path = folder.TrimEnd('/') + "/" + artifact.FileName;
+                var path = "/" + settings.InFolder(artifact.FileName);
                 console.WriteLine($"Uploading {artifact.FileName} to ftp://{server[0]}{path}");
                 var status = await client.UploadFile(await artifact.GetFile(cancellationToken), path, FtpRemoteExists.Overwrite, true, token: cancellationToken);
                 if (status == FtpStatus.Failed)
