@@ -142,15 +142,16 @@ namespace Landedex.HostAgent
                 if (added)
                 {
                     _logger.LogInformation("Adding {0} cloud {1} '{2}'", configuration.CloudType, configuration.BuildCloudId, configuration.Name);
-                    if (configuration.CloudType == null || !_scope.TryResolveKeyed(configuration.CloudType, out cloud))
-                    {
-                        _logger.LogError("Cloud {0} '{1}' has unknown type '{2}'", configuration.BuildCloudId, configuration.Name, configuration.CloudType);
-                        return;
-                    }
                 }
                 else
                 {
                     _logger.LogInformation("Updating cloud {0} '{1}'", configuration.BuildCloudId, configuration.Name);
+                }
+                // An update to an unknown type leaves the cloud running as it was.
+                if (configuration.CloudType == null || !_scope.IsRegisteredWithKey<IWorkerCloud>(configuration.CloudType))
+                {
+                    _logger.LogError("Cloud {0} '{1}' has unknown type '{2}'", configuration.BuildCloudId, configuration.Name, configuration.CloudType);
+                    return;
                 }
 
                 // The row goes first: every worker row refers to it.
@@ -160,7 +161,7 @@ namespace Landedex.HostAgent
                 }
                 if (added)
                 {
-                    _clouds[configuration.BuildCloudId] = cloud;
+                    _clouds[configuration.BuildCloudId] = cloud = _scope.ResolveKeyed<IWorkerCloud>(configuration.CloudType);
                 }
 
                 cloud.Start(configuration);

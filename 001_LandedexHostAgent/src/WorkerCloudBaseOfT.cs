@@ -19,6 +19,10 @@ namespace Landedex.HostAgent
     {
         private readonly List<IWorker> _workers = new List<IWorker>();
 
+        // Workers this cloud has deleted: their rows stay until their loops end, and a later
+        // start takes them for no orphans.
+        private readonly HashSet<string> _deleted = new HashSet<string>();
+
         protected WorkerCloudBase(IAppHost appHost, IAppData appData) : base(appHost, appData)
         {
         }
@@ -72,12 +76,13 @@ namespace Landedex.HostAgent
                 using (var db = new Data.HostAgentContext())
                 {
                     foreach (var orphan in db.Workers.Where(w => w.CloudId == BuildCloudId).Select(w => w.WorkerName).ToList()
-                        .Where(name => !names.Contains(name) && !removed.Contains(name)))
+                        .Where(name => !names.Contains(name) && !removed.Contains(name) && !_deleted.Contains(name)))
                     {
                         CreateWorker(orphan).Delete();
                         removed.Add(orphan);
                     }
                 }
+                _deleted.UnionWith(removed);
 
                 for (int i = 0; i < names.Count; i++)
                 {

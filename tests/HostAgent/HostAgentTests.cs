@@ -140,6 +140,20 @@ namespace Landedex.Tests.HostAgent
         }
 
         [Fact]
+        public async Task UpdateToAnUnknownTypeLeavesTheCloudAsItWas()
+        {
+            await AddCloud(9, 1);
+            await StandInServer.Eventually(() => Task.FromResult(Rows(9).Any(w => w.Status == WorkerStatus.Ready)), what: "ready worker");
+
+            await Server.Send(HttpMethod.Put, "/api/clouds", new { buildCloudId = 9, name = "cloud9", cloudType = "Kubernetes", settings = new { workers = 2 } });
+            await StandInServer.Eventually(() => Task.FromResult(_fixture.Errors.Any(e => e.Contains("unknown type 'Kubernetes'"))), what: "unknown type");
+            await Task.Delay(1000);
+            Assert.Equal(new[] { "process-9-1" }, Rows(9).Select(w => w.WorkerName));
+            Assert.Contains("\"Process\"", new HostAgentContext().Clouds.Find(9).ConfigurationJson);
+            await Server.Send(HttpMethod.Delete, "/api/clouds/9");
+        }
+
+        [Fact]
         public async Task WaitsGetMessagesSentBeforeOrAfterAndEndWithTheirToken()
         {
             var appHost = _fixture.Resolve<IAppHost>();
