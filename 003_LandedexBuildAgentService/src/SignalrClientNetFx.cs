@@ -36,7 +36,8 @@ namespace Landedex.BuildAgent.Service
             var metadata = await _metadataService.GetWorkerMetadata();
             _workerId = metadata.WorkerId;
 
-            hubConnection = new HubConnection(metadata.LandedexUrl);
+            // A URL that is no absolute URI fails here, before there is a connection to dispose.
+            hubConnection = new HubConnection(new Uri(metadata.LandedexUrl).ToString());
             hubConnection.TransportConnectTimeout = TimeSpan.FromSeconds(20);
             hubConnection.Closed += () =>
             {

@@ -2,12 +2,14 @@
 # login shell loads (stubs/install.sh puts this file in /etc/profile.d). Only switching is stood
 # in for: `nvm install <v>` and `nvm use <v>`, `rvm use <v>`, `gvm use go<v>` put an installed
 # node, ruby or go of that version first on PATH, one from
-# $LANDEDEX_STUBS_STATE/versions/<tool>/<version>/bin or one on PATH. Nothing is downloaded.
+# $LANDEDEX_STUBS_STATE/versions/<tool>/<version>/bin or one on PATH, unless the one found first
+# is already of that version. Nothing is downloaded.
 
-# Prints the bin folder of an installed tool whose version starts with the asked one.
+# Prints the bin folder of an installed tool whose version starts with the asked one, trying
+# the one found first on PATH before the others.
 __landedex_find_version() {
     local tool="$1" wanted="$2" version_argument="$3" dir version
-    for dir in "${LANDEDEX_STUBS_STATE:-/tmp/landedex-stubs}/versions/$tool"/*/bin $(type -ap "$tool" | xargs -r -n1 dirname); do
+    for dir in $(type -P "$tool" | xargs -r dirname) "${LANDEDEX_STUBS_STATE:-/tmp/landedex-stubs}/versions/$tool"/*/bin $(type -ap "$tool" | xargs -r -n1 dirname); do
         [ -x "$dir/$tool" ] || continue
         version="$("$dir/$tool" "$version_argument" 2>/dev/null | grep -oE '[0-9]+(\.[0-9]+)+' | head -n1)"
         case "$version." in
@@ -24,7 +26,10 @@ __landedex_use_version() {
         echo "$1: $2 version '$3' is not installed" >&2
         return 1
     fi
-    export PATH="$dir:$PATH"
+    # A folder goes first only when it is not already the one found first.
+    if [ "$(type -P "$2" | xargs -r dirname)" != "$dir" ]; then
+        export PATH="$dir:$PATH"
+    fi
     echo "Now using $2 from $dir"
 }
 

@@ -67,7 +67,8 @@ namespace Landedex.BuildAgent.Service
         {
             var items = ReadItems(poolFile);
             items[key] = value;
-            using var stream = File.Create(poolFile);
+            // The other side may read the pool meanwhile; it sees whole records or fewer of them.
+            using var stream = new FileStream(poolFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             foreach (var item in items)
             {
                 stream.Write(Record(item.Key, KEY_SIZE));
