@@ -2,7 +2,8 @@
  * STAND-IN for the central LandeDex server's NuGet feeds: /nuget/{feedId} is a NuGet v3 feed (a
  * service index, a package base address and push) that also answers the v2 FindPackagesById()
  * query NuGet sends to a source URL without ".json"; the packages are kept in the storage folder. It accepts the credentials the build agent's NuGetService writes (user "nuget", the
- * worker id of a job as the password) and refuses others.
+ * worker id of a job as the password) or that worker id as API key, and refuses others; the
+ * project feed of a job whose repository is not private is read without them.
  *
  *   curl -u nuget:<workerId> -X PUT -F package=@My.Package.1.0.0.nupkg http://127.0.0.1:5000/nuget/<feedId>/api/v2/package
  */
@@ -20,7 +21,8 @@ namespace Landedex.Stubs.Server
         {
             var feed = app.MapGroup("/nuget/{feedId}").AddEndpointFilter(async (context, next) =>
             {
-                if (Authorized(context.HttpContext.Request, state)) return await next(context);
+                var request = context.HttpContext.Request;
+                if (Authorized(request, state) || (HttpMethods.IsGet(request.Method) && IsPublic(state, (string)request.RouteValues["feedId"]))) return await next(context);
                 context.HttpContext.Response.Headers.WWWAuthenticate = "Basic realm=\"LandeDex\"";
                 return Results.StatusCode(401);
             });
@@ -64,7 +66,8 @@ namespace Landedex.Stubs.Server
                 return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
             });
 
-            feed.MapPut("/api/v2/package", async (HttpRequest request, string feedId) =>
+            // NuGet pushes to a v2 feed (a source URL without ".json") at the URL itself.
+            var push = async (HttpRequest request, string feedId) =>
             {
                 var form = await request.ReadFormAsync();
                 if (form.Files.Count == 0) return Results.BadRequest("No package");
@@ -87,7 +90,9 @@ namespace Landedex.Stubs.Server
                 Directory.CreateDirectory(folder);
                 await File.WriteAllBytesAsync(Path.Combine(folder, $"{id}.{version}.nupkg"), bytes.ToArray());
                 return Results.Created();
-            }).DisableAntiforgery();
+            };
+            feed.MapPut("/api/v2/package", push).DisableAntiforgery();
+            feed.MapPut("", push).DisableAntiforgery();
         }
 
         private static string[] Versions(ServerState state, string feedId, string id)
@@ -96,8 +101,21 @@ namespace Landedex.Stubs.Server
             return Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName).ToArray() : Array.Empty<string>();
         }
 
+        /// <summary>
+        /// The project feed of a job whose repository is not private is read without credentials.
+        /// </summary>
+        private static bool IsPublic(ServerState state, string feedId)
+        {
+            return state.Jobs.Values.Any(j => j.Context?.Value<string>("nuGetProjectFeedId") == feedId && j.Context.Value<bool?>("isPrivateRepository") != true);
+        }
+
         private static bool Authorized(HttpRequest request, ServerState state)
         {
+            // The deployment provider sends an API key instead.
+            if (state.JobOfWorker(request.Headers["X-NuGet-ApiKey"]) != null)
+            {
+                return true;
+            }
             if (!AuthenticationHeaderValue.TryParse(request.Headers.Authorization, out var header) || header.Scheme != "Basic" || header.Parameter == null)
             {
                 return false;

@@ -182,30 +182,20 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
-        public async Task RestoreFindsAPackageOfTheAccountFeedWithTheWorkersCredentials()
+        public async Task JobPushesToTheAccountFeedAndRestoresFromItWithTheWorkersCredentials()
         {
             File.WriteAllText(Path.Combine(_repository, "App.csproj"),
                 "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><TargetFramework>net10.0</TargetFramework></PropertyGroup><ItemGroup><PackageReference Include=\"Feed.Lib\" Version=\"1.2.3\" /></ItemGroup></Project>");
+            File.WriteAllBytes(Path.Combine(_repository, "Feed.Lib.1.2.3.nupkg"), Package("Feed.Lib", "1.2.3"));
             BuildAgentProcess.Commit(_repository);
-            await _server.SubmitJob(new
-            {
-                workerId = "w10",
-                context = new
-                {
-                    jobId = "job-w10", projectSlug = "project-w10", repositoryUrl = _repository, repositoryBranch = "main", nuGetAccountFeedId = "account",
-                    jobConfiguration = new { configureNuGetAccountSource = true, buildMode = "script", buildScripts = new[] { Script("dotnet restore && ls ~/.nuget/packages/feed.lib") } }
-                }
-            });
 
-            var push = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Put, _server.Url + "/nuget/account/api/v2/package")
+            var (job, _, output) = await RunJob("w10", new
             {
-                Content = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(Package("Feed.Lib", "1.2.3")), "package", "Feed.Lib.nupkg" } }
-            };
-            push.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("nuget:w10")));
-            (await new System.Net.Http.HttpClient().SendAsync(push)).EnsureSuccessStatusCode();
+                configureNuGetAccountSource = true,
+                buildMode = "script",
+                buildScripts = new[] { Script("dotnet nuget push Feed.Lib.1.2.3.nupkg -s LandedexAccountFeed && dotnet restore && ls ~/.nuget/packages/feed.lib") }
+            }, extra: new { nuGetAccountFeedId = "account" });
 
-            var (_, output) = await BuildAgentProcess.Run(_server.Url, "w10", Path.Combine(_folder, "home-w10"));
-            var job = await _server.GetJob("job-w10");
             Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
             Assert.Contains("1.2.3", job.Value<string>("console"));
         }
@@ -266,28 +256,48 @@ namespace Landedex.Tests.BuildAgent
         }
 
         [Fact]
-        public async Task ProvidersDeployThePushedArtifactAndFailOnAMissingSetting()
+        public async Task ProvidersDeployTheArtifactsTheyPickAndFailOnARefusedPush()
         {
             File.WriteAllBytes(Path.Combine(_repository, "Deployed.Lib.2.0.0.nupkg"), Package("Deployed.Lib", "2.0.0"));
             BuildAgentProcess.Commit(_repository);
-            var feed = Directory.CreateDirectory(Path.Combine(_folder, "feed")).FullName;
+            var feed = _server.Url + "/nuget/deployed";
 
+            // A webhook receiver that keeps the body it is sent.
+            var hook = $"http://127.0.0.1:{StandInServer.FreePort()}/";
+            using var listener = new System.Net.HttpListener { Prefixes = { hook } };
+            listener.Start();
+            var received = listener.GetContextAsync().ContinueWith(t =>
+            {
+                using var reader = new StreamReader(t.Result.Request.InputStream);
+                var body = JObject.Parse(reader.ReadToEnd());
+                t.Result.Response.Close();
+                return body;
+            });
+
+            object Setting(string name, string value) => new { name, value = new { value } };
             var (job, _, output) = await RunJob("w14", new
             {
+                environmentVariables = new[] { new { name = "SECRET", value = new { value = "t0ps3cret", isEncrypted = true } } },
                 buildMode = "script",
-                buildScripts = new[] { Script("curl -sf -H 'Content-Type: application/json' \"$LANDEDEX_API_URL/api/artifacts\" -d '{\"path\":\"'$PWD'/Deployed.Lib.2.0.0.nupkg\",\"name\":\"lib\"}'") },
+                buildScripts = new[] { Script("for f in Deployed.Lib.2.0.0.nupkg readme.txt; do curl -sf -H 'Content-Type: application/json' \"$LANDEDEX_API_URL/api/artifacts\" -d '{\"path\":\"'$PWD/$f'\",\"name\":\"'$f'\"}'; done") },
                 deployMode = "providers",
                 deployments = new object[]
                 {
-                    new { provider = "NuGet", providerSettings = new[] { new { name = "Server", value = new { value = feed } }, new { name = "artifact", value = new { value = "lib" } } } },
-                    new { provider = "Webhook", providerSettings = new object[0] }
+                    new { provider = "NuGet", providerSettings = new[] { Setting("Server", feed), Setting("apiKey", "w14"), Setting("artifact", "Deployed.Lib.2.0.0.nupkg") } },
+                    new { provider = "Webhook", providerSettings = new[] { Setting("url", hook), Setting("artifact", "readme.txt") } },
+                    new { provider = "NuGet", providerSettings = new[] { Setting("Server", feed), Setting("apiKey", "wrong") } }
                 }
             });
 
             var console = job.Value<string>("console");
-            Assert.True(File.Exists(Path.Combine(feed, "Deployed.Lib.2.0.0.nupkg")), output + console);
-            Assert.Contains("Webhook deployment needs the \"url\" setting.", console);
-            Assert.Equal("failed", job.Value<string>("status"));
+            var pushed = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, feed + "/flat/deployed.lib/index.json");
+            pushed.Headers.Add("X-NuGet-ApiKey", "w14");
+            Assert.Contains("2.0.0", await (await new System.Net.Http.HttpClient().SendAsync(pushed)).Content.ReadAsStringAsync());
+            var body = await received;
+            Assert.Equal(new[] { "readme.txt" }, body["artifacts"].Select(a => a.Value<string>("fileName")));
+            Assert.Null(body["environmentVariables"]["SECRET"]);
+            Assert.Contains("401 (Unauthorized)", console);
+            Assert.True(job.Value<string>("status") == "failed", output + console);
         }
 
         [Fact]
@@ -297,6 +307,10 @@ namespace Landedex.Tests.BuildAgent
 
             Assert.Equal(1, exitCode);
             Assert.Contains("LANDEDEX_WORKER_ID are not set", output);
+
+            (exitCode, output) = await BuildAgentProcess.Run("not-a-url", "w-url", Path.Combine(_folder, "home-none"));
+            Assert.True(exitCode == 1, output);
+            Assert.Contains("Invalid URI", output);
         }
 
         [Fact]

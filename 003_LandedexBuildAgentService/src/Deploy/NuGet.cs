@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -6,6 +7,7 @@ using Autofac;
 using NuGet.Common;
 using NuGet.Protocol;
 using NuGet.Protocol.Core.Types;
+using LogLevel = NuGet.Common.LogLevel;
 
 namespace Landedex.Deploy.NuGet
 {
@@ -38,7 +40,44 @@ namespace Landedex.Deploy.NuGet
             foreach (var package in packages)
             {
                 console.WriteLine($"Pushing {package.FileName} to {server}");
-                await pushResource.Push(new List<string> { await package.GetFile(cancellationToken) }, null, 5 * 60, false, _ => apiKey, _ => null, false, false, null, NullLogger.Instance);
+                // An http server is allowed, as NuGetService allows the agent's own feeds.
+                var logger = new ConsoleLogger(console);
+                await pushResource.Push(new List<string> { await package.GetFile(cancellationToken) }, null, 5 * 60, false, _ => apiKey, _ => null, false, false, null, true, logger);
+                if (logger.Error != null)
+                {
+                    throw new InvalidOperationException($"{package.FileName} was not pushed: {logger.Error}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// NuGet's messages on the deployment console. NuGet reports some pushes it does not make
+        /// only here, so the last error is kept.
+        /// </summary>
+        private class ConsoleLogger : LoggerBase
+        {
+            private readonly IDeploymentConsole _console;
+
+            public ConsoleLogger(IDeploymentConsole console) : base(LogLevel.Information)
+            {
+                _console = console;
+            }
+
+            public string Error { get; private set; }
+
+            public override void Log(ILogMessage message)
+            {
+                _console.WriteLine(message.Message);
+                if (message.Level == LogLevel.Error)
+                {
+                    Error = message.Message;
+                }
+            }
+
+            public override Task LogAsync(ILogMessage message)
+            {
+                Log(message);
+                return Task.CompletedTask;
             }
         }
     }
