@@ -80,11 +80,12 @@ namespace Landedex.Tests.HostAgent
             {
                 await Server.Send(HttpMethod.Delete, "/api/clouds/" + cloudId);
             }
+            // A cloud's deletion waits up to two minutes for its workers' rows.
             await StandInServer.Eventually(() =>
             {
                 using var db = new HostAgentContext();
                 return Task.FromResult(!db.Workers.Any() && !db.Clouds.Any());
-            }, 60, "clouds deleted");
+            }, 150, "clouds deleted");
             await Host.StopAsync();
             Host.Dispose();
             whileStopped();
