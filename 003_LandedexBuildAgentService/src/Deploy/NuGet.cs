@@ -40,8 +40,8 @@ namespace Landedex.Deploy.NuGet
             foreach (var package in packages)
             {
                 console.WriteLine($"Pushing {package.FileName} to {server}");
-                // An http server is allowed, as NuGetService allows the agent's own feeds.
                 var logger = new ConsoleLogger(console);
+                // An http server is allowed, as NuGetService allows the agent's own feeds.
                 await pushResource.Push(new List<string> { await package.GetFile(cancellationToken) }, null, 5 * 60, false, _ => apiKey, _ => null, false, false, null, true, logger);
                 if (logger.Error != null)
                 {
