@@ -211,11 +211,11 @@ namespace Landedex.Tests.BuildAgent
 
             var (job, _, output) = await RunJob("w11", new
             {
-                stacks = new[] { new { value = "node 7, go 0.1" } },
+                stacks = new[] { new { value = "node 7, jdk 17, go 0.1" } },
                 buildMode = "script",
                 buildScripts = new[] { Script("echo never") },
                 onBuildErrorScripts = new[] { Script("echo \"after: $(node --version)\"") }
-            }, environment: new Dictionary<string, string> { ["LANDEDEX_STUBS_STATE"] = state });
+            }, environment: new Dictionary<string, string> { ["LANDEDEX_STUBS_STATE"] = state, ["JAVA_HOME_17_X64"] = "/usr/lib/jvm/java-17" });
 
             var console = job.Value<string>("console");
             Assert.True(job.Value<string>("status") == "failed", output + console);
