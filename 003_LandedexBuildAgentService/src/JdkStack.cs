@@ -13,19 +13,13 @@ namespace Landedex.BuildAgent.Service
 {
     public class JdkStack : IStackComponent
     {
-        private readonly Lazy<BuildContext> _lazyBuildContext;
-        private BuildContext Context { get { return _lazyBuildContext.Value; } }
-
-        private IBuildContextService _contextService;
         private IShellService _shell;
         private IRemoteConsole _console;
 
-        public JdkStack(IBuildContextService contextService, IShellService shell, IRemoteConsole console)
+        public JdkStack(IShellService shell, IRemoteConsole console)
         {
-            _contextService = contextService;
             _shell = shell;            
             _console = console;
-            _lazyBuildContext = new Lazy<BuildContext>(() => { return _contextService.GetBuildContext(); });
         }
 
         public async Task Enable(string[] args)
