@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using Landedex.Configuration;
 using Landedex.Utilities;
@@ -47,7 +49,7 @@ namespace Landedex.HostAgent
 
             var config = configurationBuilder.Build();
 
-            // A missing port setting reads as 0, which makes Kestrel bind to a random free port.
+            // A missing port setting reads as 0, and a free port is picked for it then.
             int tcpPort = GetManagementTcpPort(config);
             string apiUrl = $"http://localhost:{tcpPort}/";
             // Exported so child processes started by this service can find the local management
@@ -76,7 +78,16 @@ namespace Landedex.HostAgent
         
         static int GetManagementTcpPort(IConfiguration config)
         {
-            return config.GetValue<int>("LandeDex:ManagementApiPort");
+            int port = config.GetValue<int>("LandeDex:ManagementApiPort");
+            if (port == 0)
+            {
+                // Kestrel binds no dynamic port on localhost, and the children need the number.
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+            }
+            return port;
         }
     }
 }

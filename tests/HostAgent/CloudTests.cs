@@ -142,5 +142,29 @@ namespace Landedex.Tests.HostAgent
             await Server.Send(HttpMethod.Delete, "/api/clouds/44/snapshots/snapshot-1");
             await StandInServer.Eventually(() => Task.FromResult(!Directory.Exists(Path.Combine(images, "snapshot-1"))), what: "deleted snapshot");
         }
+
+        [Fact]
+        public async Task PreheatedHyperVWorkerIsRecreatedWithTheJobsWorkerConfig()
+        {
+            await Server.Send(HttpMethod.Post, "/api/clouds", new
+            {
+                buildCloudId = 45, name = "hyperv-preheated", cloudType = "HyperV",
+                settings = new
+                {
+                    workers = 1, preheated = true,
+                    images = new[] { new { name = "windows", path = "windows.vhdx", osType = "Windows" } },
+                    hyperV = new { images = new { directory = _fixture.DataDir }, vmConfiguration = new { workersDirectory = Path.Combine(_fixture.DataDir, "hyperv-workers-45") } }
+                }
+            });
+            await StandInServer.Eventually(() => Task.FromResult(Rows(45).Any(w => w.Status == WorkerStatus.Creating)), what: "created Hyper-V worker");
+            HyperVUtility.KvpFake.AddKvpItems(Rows(45).Single().WorkerName, new Dictionary<string, string> { ["WorkerStarted"] = "true" });
+            await StandInServer.Eventually(() => Task.FromResult(Rows(45).Single().Status == WorkerStatus.Ready), what: "ready Hyper-V worker");
+
+            // Written as in the documented format, with spaces around '='.
+            await Server.SubmitJob(new { cloudId = 45, job = new { jobName = "custom", jobTimeout = 5, workerConfig = "CpuCount = 4" }, context = new { jobId = "hyperv-config-job", projectSlug = "hyperv-config" } });
+
+            await StandInServer.Eventually(() => Task.FromResult(((HypervWorkerMetadata)Rows(45).Single()).CpuCount == 4), what: "worker recreated with 4 CPUs");
+            await Server.Send(HttpMethod.Delete, "/api/clouds/45");
+        }
     }
 }

@@ -202,6 +202,7 @@ namespace Landedex.HostAgent.HyperV
                     {
                         _cancellationTokenSource.Cancel();
                         _cancellationTokenSource.Dispose();
+                        _cancellationTokenSource = null;
                         LogInfo("Cancellation of Run() loop initiated.");
                     }
                     else
@@ -659,7 +660,7 @@ namespace Landedex.HostAgent.HyperV
                         foreach (var part in parts)
                         {
                             Type myType = typeof(WorkerConfiguration);
-                            var prop = myType.GetProperty(part[0]);
+                            var prop = myType.GetProperty(part[0].Trim());
                             if (prop != null)
                             {
                                 // Only numeric and boolean VM settings can be supplied by a job;
@@ -862,6 +863,7 @@ namespace Landedex.HostAgent.HyperV
 
             // Stop polling performance counters
             countersCancellationTokenSource.Cancel();
+            await performanceCountersTask;
 
             // Send job performance counters to Host
             await SendJobPerformanceCounters();
@@ -953,7 +955,11 @@ namespace Landedex.HostAgent.HyperV
         private async Task RecreateWorker()
         {
             await DeleteWorkerInternal();
-            await SetStatus(WorkerStatus.Create);
+            // A failed deletion has put the worker in maintenance, which recreates it later
+            if (Metadata.Status != WorkerStatus.Maintenance)
+            {
+                await SetStatus(WorkerStatus.Create);
+            }
         }
 
         private async Task DeleteWorkerInternal()

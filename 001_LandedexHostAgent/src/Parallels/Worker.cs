@@ -225,6 +225,7 @@ namespace Landedex.HostAgent.Parallels
                     {
                         _cancellationTokenSource.Cancel();
                         _cancellationTokenSource.Dispose();
+                        _cancellationTokenSource = null;
 
                         LogInfo("Cancellation of Run() loop initiated.");
                     }
@@ -692,7 +693,11 @@ namespace Landedex.HostAgent.Parallels
         private async Task RecreateWorker()
         {
             await DeleteWorkerInternal();
-            await SetStatus(WorkerStatus.Create);
+            // A failed deletion has put the worker in maintenance, which recreates it later.
+            if (Metadata.Status != WorkerStatus.Maintenance)
+            {
+                await SetStatus(WorkerStatus.Create);
+            }
         }
 
         private async Task DeleteWorkerInternal()
@@ -720,9 +725,8 @@ namespace Landedex.HostAgent.Parallels
             }
             catch (Exception ex)
             {
-                // Because the failure is handled here and no exception is thrown, callers such as
-                // RecreateWorker go on to set their own status afterwards, and that status
-                // overwrites Maintenance.
+                // The failure is handled here and no exception is thrown; RecreateWorker then
+                // leaves the worker in Maintenance.
                 await EnableMaintenance("Error deleting VM", ex);
                 return;
             }

@@ -56,7 +56,7 @@ namespace Landedex.HostAgent.Services
             {
                 throw new ArgumentNullException(nameof(AppSettings.LandeDexUrl), "LandeDexUrl is not configured.");
             }
-            hubConnection = new HubConnection(AppSettings.LandeDexUrl);
+            var connection = hubConnection = new HubConnection(AppSettings.LandeDexUrl);
             // Bounds each transport connect attempt to 10 seconds.
             hubConnection.TransportConnectTimeout = TimeSpan.FromSeconds(10);
             hubConnection.StateChanged += obj =>
@@ -96,16 +96,29 @@ namespace Landedex.HostAgent.Services
             };
             hubConnection.Closed += () =>
             {
+                // A connection that was replaced or disconnected is not restarted.
+                if (connection != hubConnection)
+                {
+                    return;
+                }
                 _logger.LogWarning("Host Agent has been disconnected from LandeDex");
 
                 _logger.LogInformation("Host Agent will try to reconnect in {0} seconds.", RECONNECT_INTERVAL.TotalSeconds);
-                // Reconnection is fire-and-forget: the delay task is discarded, and
-                // StartConnection logs its own failures. A failed Start may raise Closed again,
-                // which schedules another attempt every 10 seconds.
+                // Reconnection is fire-and-forget: the delay task is discarded, StartConnection
+                // logs its own failures, and a failure of the connected handler is logged here. A
+                // failed Start may raise Closed again, which schedules another attempt every 10
+                // seconds.
                 _ = Task.Delay(RECONNECT_INTERVAL)
                     .ContinueWith(async t =>
                     {
-                        await StartConnection();
+                        try
+                        {
+                            await StartConnection();
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError("Error connecting Host Agent to LandeDex: {0}", ex.Message);
+                        }
                     });
             };
 
@@ -122,9 +135,8 @@ namespace Landedex.HostAgent.Services
 
             hostAgentHub.On<int, HostAgentJobRequest>("assignJobToCloud", async (buildCloudId, job) =>
             {
-                // If no handler is set, the null-conditional yields a null Task and awaiting it
-                // throws a NullReferenceException inside the event callback.
-                await _onAssignJobToCloud?.Invoke(buildCloudId, job);
+                // If no handler is set, the event is dropped.
+                await (_onAssignJobToCloud?.Invoke(buildCloudId, job) ?? Task.CompletedTask);
             });
 
             hostAgentHub.On<string>("workerJobStarted", workerId =>
@@ -179,16 +191,19 @@ namespace Landedex.HostAgent.Services
 
             // Runs even when Start failed above, so the connected handler must cope with a
             // connection that is not open.
-            await _onConnected?.Invoke();
+            await (_onConnected?.Invoke() ?? Task.CompletedTask);
         }
 
         /// <summary>
         /// Stop is given up to 20 seconds. This returns a completed task without awaiting anything.
-        /// Calling it before Connect dereferences a null connection.
+        /// Calling it before Connect dereferences a null connection. Stopping also raises Closed;
+        /// the connection is no longer this client's, so that handler does not restart it.
         /// </summary>
         public Task Disconnect()
         {
-            hubConnection.Stop(TimeSpan.FromSeconds(20));
+            var connection = hubConnection;
+            hubConnection = null;
+            connection.Stop(TimeSpan.FromSeconds(20));
 
             return Task.CompletedTask;
         }

@@ -67,7 +67,7 @@ namespace Landedex.HostAgent.Services {
         public async Task Connect() {
             // The URL is read from the static AppSettings, not the injected _appSettings, while
             // the token below comes from the injected instance.
-            string connectionUrl = AppSettings.LandeDexUrl ?? throw new ArgumentNullException("LandeDexUrl is not configured.", nameof(AppSettings.LandeDexUrl));
+            string connectionUrl = AppSettings.LandeDexUrl ?? throw new ArgumentNullException(nameof(AppSettings.LandeDexUrl), "LandeDexUrl is not configured.");
 
             // Connect builds a new HubConnection each time it is called and registers every
             // handler on that connection; the connection of an earlier attempt is disposed, so
@@ -315,19 +315,19 @@ namespace Landedex.HostAgent.Services {
 
 
         /// <summary>
-        /// The try only catches exceptions thrown synchronously by InvokeCoreAsync. A failure
-        /// inside the returned task goes to the caller without logging or _onError. Unlike the
-        /// generic overload, a matching error here is swallowed after _onError runs.
+        /// Because the invoke is awaited, every failure is logged here. Unlike the generic
+        /// overload, a matching error here is swallowed after _onError runs.
         /// </summary>
-        public Task HubInvoke(string methodName, params object[] args) {
+        public async Task HubInvoke(string methodName, params object[] args) {
             try {
-                return hubConnection.InvokeCoreAsync(methodName, args);
+                await hubConnection.InvokeCoreAsync(methodName, args);
             }
             catch (Exception e) {
                 _logger.LogError("Error calling '{0}': {1}", methodName, e.Message);
                 // Data cannot be sent during WebSocket reconnect
                 if (e.Message == "Data cannot be sent during WebSocket reconnect") {
-                    return _onError?.Invoke() ?? Task.CompletedTask;
+                    await (_onError?.Invoke() ?? Task.CompletedTask);
+                    return;
                 }
                 throw;
             }

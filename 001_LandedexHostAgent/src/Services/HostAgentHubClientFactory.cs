@@ -34,16 +34,17 @@ namespace Landedex.HostAgent.Services {
             // version and resolve a client, and the last assignment wins.
             if (_client == null) {
                 _logger.LogInformation("Trying to fetch LandeDex version");
-                string connectionUrl = AppSettings.LandeDexUrl ?? throw new ArgumentNullException("LandeDexUrl is not configured.", nameof(AppSettings.LandeDexUrl));
+                string connectionUrl = AppSettings.LandeDexUrl ?? throw new ArgumentNullException(nameof(AppSettings.LandeDexUrl), "LandeDexUrl is not configured.");
 
                 // The netfx client is the default. Only a version string that parses with major
                 // version 7 selects the Core client. A fetch error, unparseable text or any other
                 // major version falls back to netfx.
                 bool netfxClient = true;
                 try {
-                    // A new HttpClient is created for each version request. That is at most one
-                    // per cached result, except when concurrent first calls race.
-                    var client = new HttpClient();
+                    // A new HttpClient is created for each version request and disposed after it.
+                    // That is at most one per cached result, except when concurrent first calls
+                    // race.
+                    using var client = new HttpClient();
                     var version = await client.GetStringAsync(connectionUrl.TrimEnd('/') + "/api/version");
 
                     if (Version.TryParse(version, out var landeDexVersion) && landeDexVersion.Major == 7) {
