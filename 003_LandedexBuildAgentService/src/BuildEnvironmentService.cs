@@ -49,7 +49,7 @@ namespace Landedex.BuildAgent.Service
 
                     // One 30-second token covers both scutil calls, so the second command gets
                     // only the time the first one left.
-                    CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                    using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
 
                     using (ProcessResults result = await ProcessEx.RunAsync("sudo", "scutil --set ComputerName " + randomHostname, cts.Token))
                     {
@@ -203,12 +203,12 @@ namespace Landedex.BuildAgent.Service
             {
                 string home = EnvironmentUtility.GetUserHomeDirectory();
                 Context.EnvironmentVariables["HOME"] = home;
-                // The home path is split at its first colon, e.g. C:\Users\build gives HOMEDRIVE
-                // "C" and HOMEPATH "\Users\build".
+                // The home path is split after its first colon, e.g. C:\Users\build gives HOMEDRIVE
+                // "C:" and HOMEPATH "\Users\build".
                 int colon = home.IndexOf(':');
                 if (colon != -1)
                 {
-                    Context.EnvironmentVariables["HOMEDRIVE"] = home.Substring(0, colon);
+                    Context.EnvironmentVariables["HOMEDRIVE"] = home.Substring(0, colon + 1);
                     Context.EnvironmentVariables["HOMEPATH"] = home.Substring(colon + 1);
                 }
             }
@@ -527,12 +527,13 @@ namespace Landedex.BuildAgent.Service
                 // copy /etc/hosts in Linux and macOS
                 if (!RuntimeInfo.IsWindows)
                 {
-                    CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                    using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
 
                     // The 10-second timeout bounds the sudo copy so a password prompt or hang
                     // cannot block the build forever.
                     using (ProcessResults result = await ProcessEx.RunAsync("sudo", "cp " + inputFile + " " + hostsFilename, cts.Token))
                     {
+                        File.Delete(inputFile);
                         if (result.ExitCode != 0)
                             throw new Exception($"Cannot update /etc/hosts file. Sudo copy commanded exited with code {result.ExitCode}.");
                     }                    

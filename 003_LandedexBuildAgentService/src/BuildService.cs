@@ -153,6 +153,16 @@ public class BuildService : IBuildService
         // Built here, before the packaging checks, because the web application branch below
         // appends publish switches to this same builder.
         var msBuildCommand = GetMsBuildCommand(Context.VsSolution.VisualStudioVersion, projectFileName);
+        // The solution is built in the global configuration and platform, which the packaging
+        // steps look up.
+        if (Context.Configuration != null)
+        {
+            msBuildCommand.AppendFormat(@" /p:Configuration=""{0}""", Context.Configuration);
+        }
+        if (Context.Platform != null)
+        {
+            msBuildCommand.AppendFormat(@" /p:Platform=""{0}""", Context.Platform);
+        }
 
         // Check if azure cloud service project exist
         var isCloudSrvProjectSolution = Context.VsSolution.Projects.Any(p => p.ProjectType == VsProjectType.AzureCloudService) &&

@@ -220,16 +220,16 @@ namespace Landedex.BuildAgent.Service
                     // volumes and leftover ones would still match the prefix.
                     if (existingItems.Count() == 0 || existingItems.First().Crc32 != crc)
                     {
-                        foreach (var existingItem in existingItems)
-                        {
-                            bool isMultiCloudProvider = Context.BuildCacheType == "Rackspace" ||
-                                                        Context.BuildCacheType == "Landedex";
-
-                            await WebTransferUtility.DeleteResource(existingItem.DeleteUrl, isMultiCloudProvider);
-                        }
-
                         try
                         {
+                            foreach (var existingItem in existingItems)
+                            {
+                                bool isMultiCloudProvider = Context.BuildCacheType == "Rackspace" ||
+                                                            Context.BuildCacheType == "Landedex";
+
+                                await WebTransferUtility.DeleteResource(existingItem.DeleteUrl, isMultiCloudProvider);
+                            }
+
                             await SaveCacheItem(jobNameHash, cacheEntry.ItemPathHash, cacheEntry.ItemPath, cacheEntry.ItemAbsolutePath, isDirectory, crc);
                             _console.Write($"\rCache '{cacheEntry.ItemPath}' - ");
                             _console.WriteLine("Updated", foregroundColor: ConsoleColor.Green);
@@ -296,15 +296,16 @@ namespace Landedex.BuildAgent.Service
             foreach (var dependency in dependencies)
             {
                 // Leading and trailing slashes are trimmed so wildcards compare against scanner
-                // paths relative to the build folder.
+                // paths relative to the build folder. A fully qualified path keeps its leading
+                // slash.
                 var trimmedDependency = dependency.Trim('/', '\\');
 
                 if (trimmedDependency.IndexOfAny(new [] {'?', '*'}) == -1)
                 {
-                    if (trimmedDependency.IsRelativePath())
+                    if (!Path.IsPathFullyQualified(dependency))
                         dependencyPaths.Add(Context.BuildFolder.GetAbsolutePath(trimmedDependency));
                     else 
-                        dependencyPaths.Add(trimmedDependency);
+                        dependencyPaths.Add(dependency.TrimEnd('/', '\\'));
                 }
                 else
                 {
@@ -441,6 +442,7 @@ namespace Landedex.BuildAgent.Service
                 catch (Exception ex)
                 {
                     Trace.TraceError("Error downloading cache item: {0}", ex.ToString());
+                    Directory.Delete(archiveTempDirectory, true);
                     throw new Exception($"Error downloading cache item: {ex.Message}", ex);
                 }
             }

@@ -95,7 +95,7 @@ namespace Landedex.BuildAgent.Service
       // NuGet refuses an http source that is not marked as allowed.
       var allowHttp = Context.LandedexUrl.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ? new XAttribute("allowInsecureConnections", "true") : null;
 
-      if (Context.NuGetAccountFeedId != null)
+      if (Context.JobConfiguration.ConfigureNuGetAccountSource && Context.NuGetAccountFeedId != null)
       {
         // SingleOrDefault throws if the file already has more than one source with this key. Each
         // "add" element is expected to carry a "key" attribute.
@@ -122,7 +122,7 @@ namespace Landedex.BuildAgent.Service
           new XElement("add", new XAttribute("key", "ClearTextPassword"), new XAttribute("value", password))));
       }
 
-      if (Context.NuGetProjectFeedId != null)
+      if (Context.JobConfiguration.ConfigureNuGetProjectSource && Context.NuGetProjectFeedId != null)
       {
         var existingSourceEntry = packageSourcesElem.Elements("add")
           .Where(e => e.Attribute("key").Value == LANDEDEX_PROJECT_FEED_NAME)

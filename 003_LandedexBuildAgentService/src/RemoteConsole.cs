@@ -275,7 +275,7 @@ namespace Landedex.BuildAgent.Service
                 
                 // Completed after a pass that left the batch queue empty, which releases a
                 // QueueDrained waiter.
-                if (sendComplete != null)
+                if (sendComplete != null && this.bufferedBatches.IsEmpty)
                 {
                     sendComplete.SetResult(true);
                     sendComplete = null;
@@ -288,8 +288,10 @@ namespace Landedex.BuildAgent.Service
         public Task QueueDrained()
         {
             // Moves the queued commands into a batch first, so the waiter covers every write made
-            // before this call.
+            // before this call. The semaphore keeps a timed flush from running at the same time.
+            _bufferSemaphore.Wait();
             FlushBuffer();
+            _bufferSemaphore.Release();
             sendComplete = new TaskCompletionSource<bool>();
             return sendComplete.Task;
         }

@@ -200,7 +200,7 @@ namespace Landedex.BuildAgent.Service
             // sender.
             FlushBuffer();
 
-            if(sendComplete == null)
+            if(sendComplete == null || sendComplete.Task.IsCompleted)
                 sendComplete = new TaskCompletionSource<bool>();
 
             return sendComplete.Task;

@@ -42,7 +42,7 @@ namespace Landedex.BuildAgent.Service
             // Trailing slashes are trimmed from the server address so that exactly one slash
             // precedes BuildAgentHub. The header carries "token " followed by the worker id, and
             // payloads are serialised with Newtonsoft.Json.
-            hubConnection = new HubConnectionBuilder()
+            var connection = hubConnection = new HubConnectionBuilder()
                 .WithUrl($"{metadata.LandedexUrl.TrimEnd('/')}/BuildAgentHub", options =>
                 {
                     options.Headers["Authorization"] = $"token {metadata.WorkerId}";
@@ -51,13 +51,34 @@ namespace Landedex.BuildAgent.Service
                 .Build();
 
             // On a closed connection, waits RECONNECT_INTERVAL and then starts the same connection
-            // object again.
+            // object again. A failed start raises no Closed, so it is tried again after the same
+            // interval until the client is disposed; one that opened but could not register is
+            // stopped, and its Closed tries again.
             hubConnection.Closed += (error =>
             {
                 _logger.LogWarning("Host Agent has been disconnected from LandeDex");
                 _logger.LogInformation("Host Agent will try to reconnect in {0} seconds.", RECONNECT_INTERVAL.TotalSeconds);
 
-                return Task.Delay(RECONNECT_INTERVAL).ContinueWith(async (t) => { await StartConnection(); });
+                return Task.Delay(RECONNECT_INTERVAL).ContinueWith(async (t) =>
+                {
+                    while (connection == hubConnection)
+                    {
+                        try
+                        {
+                            await StartConnection();
+                            return;
+                        }
+                        catch
+                        {
+                            if (connection.State != HubConnectionState.Disconnected)
+                            {
+                                await connection.StopAsync();
+                                return;
+                            }
+                            await Task.Delay(RECONNECT_INTERVAL);
+                        }
+                    }
+                });
             });
 
             await StartConnection();
@@ -224,9 +245,12 @@ namespace Landedex.BuildAgent.Service
             Console.WriteLine("Disposing SignalR client");
 
             // Only a connection created by ConnectAsync is disposed, and DisposeAsync is started
-            // without waiting for it to finish.
-            if (hubConnection != null)
-                hubConnection.DisposeAsync();
+            // without waiting for it to finish. The connection is no longer the client's, so its
+            // Closed does not restart it.
+            var connection = hubConnection;
+            hubConnection = null;
+            if (connection != null)
+                connection.DisposeAsync();
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Landedex.BuildAgent.Service
                 if (Directory.Exists(candidateFile))
                 {
                     // get all solution files
-                    var solutionFiles = Directory.GetFiles(candidateFile, "*.sln", SearchOption.AllDirectories);
+                    var solutionFiles = Directory.GetFiles(candidateFile, "*.sln");
                     // get all project files
                     var projectFiles = Directory.GetFiles(candidateFile, "*.*proj");
 
@@ -432,7 +432,7 @@ namespace Landedex.BuildAgent.Service
 
             string[] packageProperies = new[] {
                 "GeneratePackageOnBuild",
-                "AssemblyName",
+                "PackageId",
                 "PackageVersion",
                 "PackageVersionPrefix",
                 "PackageVersionSuffix",

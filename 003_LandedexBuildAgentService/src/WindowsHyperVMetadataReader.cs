@@ -84,7 +84,7 @@ namespace Landedex.BuildAgent.Service
                 }
 
                 //Skip hcn internal network adapter
-                if (nicName.StartsWith("vEthernet (HNS Internal NIC)", StringComparison.OrdinalIgnoreCase))
+                if (nicName != null && nicName.StartsWith("vEthernet (HNS Internal NIC)", StringComparison.OrdinalIgnoreCase))
                 {
                     // Adapters whose name starts with the HNS internal NIC prefix are passed over,
                     // so the static settings land on the next adapter in the result set.

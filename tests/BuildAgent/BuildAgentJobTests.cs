@@ -121,8 +121,10 @@ namespace Landedex.Tests.BuildAgent
         public async Task MsbuildModeBuildsAndPublishesTheProjectWithItsCompilationMessages()
         {
             File.WriteAllText(Path.Combine(_repository, "App.csproj"),
-                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework><FileVersion>0.0.0.0</FileVersion></PropertyGroup></Project>");
+                "<Project Sdk=\"Microsoft.NET.Sdk\"><PropertyGroup><OutputType>Exe</OutputType><TargetFramework>net10.0</TargetFramework><AssemblyName>App</AssemblyName><FileVersion>0.0.0.0</FileVersion></PropertyGroup></Project>");
             File.WriteAllText(Path.Combine(_repository, "Program.cs"), "int unused = 0;\nSystem.Console.WriteLine(\"hi\");\n");
+            // A solution in a subfolder is not a candidate: only the root's files are.
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_repository, "tools")).FullName, "Tools.sln"), "");
             BuildAgentProcess.Commit(_repository);
 
             var (job, _, output) = await RunJob("w7", new
@@ -194,10 +196,12 @@ namespace Landedex.Tests.BuildAgent
                 configureNuGetAccountSource = true,
                 buildMode = "script",
                 buildScripts = new[] { Script("dotnet nuget push Feed.Lib.1.2.3.nupkg -s LandedexAccountFeed && dotnet restore && ls ~/.nuget/packages/feed.lib") }
-            }, extra: new { nuGetAccountFeedId = "account" });
+            }, extra: new { nuGetAccountFeedId = "account", nuGetProjectFeedId = "project" });
 
             Assert.True(job.Value<string>("status") == "success", output + job.Value<string>("console"));
             Assert.Contains("1.2.3", job.Value<string>("console"));
+            // The project feed's option is off.
+            Assert.DoesNotContain("LandedexProjectFeed", File.ReadAllText(Path.Combine(_folder, "home-w10", ".nuget", "NuGet", "NuGet.Config")));
         }
 
         [Fact]
@@ -316,10 +320,12 @@ namespace Landedex.Tests.BuildAgent
         [Fact]
         public async Task BuildCacheSavedByAJobIsRestoredInTheNextJobOfTheSameName()
         {
+            var lockFile = Path.Combine(_folder, "deps.lock");
+            File.WriteAllText(lockFile, "1");
             var configuration = new
             {
                 buildMode = "script",
-                cacheEntries = new[] { new { value = "deps -> readme.txt" } },
+                cacheEntries = new[] { new { value = "deps -> readme.txt; " + lockFile } },
                 buildScripts = new[] { Script("cat deps/data.txt 2>/dev/null || (mkdir deps && echo from-first-job > deps/data.txt && echo created)") }
             };
             var cache = new { jobName = "cached", buildCacheType = "Landedex", buildCacheSize = 10 };
