@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Landedex.Configuration;
 using Landedex.Utilities;
@@ -82,10 +80,7 @@ namespace Landedex.HostAgent
             if (port == 0)
             {
                 // Kestrel binds no dynamic port on localhost, and the children need the number.
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
+                port = EnvironmentUtility.GetFreeTcpPort();
             }
             return port;
         }

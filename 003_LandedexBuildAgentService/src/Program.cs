@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Landedex.Configuration;
 using Landedex.Utilities;
@@ -63,7 +61,7 @@ namespace Landedex.BuildAgent.Service
             var config = configurationBuilder.Build();
 
             // Several agents may run on one machine, so each takes a free port of its own.
-            string apiUrl = $"http://127.0.0.1:{GetFreeTcpPort()}";
+            string apiUrl = $"http://127.0.0.1:{EnvironmentUtility.GetFreeTcpPort()}";
             Environment.SetEnvironmentVariable(API_URL_VARIABLE, apiUrl);
             Console.WriteLine("API server URL: " + apiUrl);
 
@@ -80,15 +78,6 @@ namespace Landedex.BuildAgent.Service
                         .UseStartup<Startup>()
                         .UseShutdownTimeout(TimeSpan.FromSeconds(10));
                 });
-        }
-
-        static int GetFreeTcpPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }

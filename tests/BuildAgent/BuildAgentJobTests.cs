@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Landedex.Tests.Support;
+using Landedex.Utilities;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -267,7 +268,7 @@ namespace Landedex.Tests.BuildAgent
             var feed = _server.Url + "/nuget/deployed";
 
             // A webhook receiver that keeps the body it is sent.
-            var hook = $"http://127.0.0.1:{StandInServer.FreePort()}/";
+            var hook = $"http://127.0.0.1:{EnvironmentUtility.GetFreeTcpPort()}/";
             using var listener = new System.Net.HttpListener { Prefixes = { hook } };
             listener.Start();
             var received = listener.GetContextAsync().ContinueWith(t =>

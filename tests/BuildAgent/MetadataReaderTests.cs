@@ -7,6 +7,7 @@ using Autofac;
 using Landedex.BuildAgent.Models;
 using Landedex.BuildAgent.Service;
 using Landedex.Tests.Support;
+using Landedex.Utilities;
 using Xunit;
 
 namespace Landedex.Tests.BuildAgent
@@ -85,7 +86,7 @@ namespace Landedex.Tests.BuildAgent
         [Fact]
         public async Task CloudReadersAskTheMetadataServices()
         {
-            var port = StandInServer.FreePort();
+            var port = EnvironmentUtility.GetFreeTcpPort();
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Autofac;
 using Landedex.HostAgent.Data;
 using Landedex.Tests.Support;
+using Landedex.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -26,7 +27,7 @@ namespace Landedex.Tests.HostAgent
 
         public string DataDir { get; } = Directory.CreateTempSubdirectory("host-agent-").FullName;
 
-        public int Port { get; } = StandInServer.FreePort();
+        public int Port { get; } = EnvironmentUtility.GetFreeTcpPort();
 
         /// <summary>
         /// A stand-in for the build agent program that prints what it was started with and waits.

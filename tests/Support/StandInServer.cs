@@ -1,9 +1,8 @@
 using System;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using Landedex.Utilities;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
 
@@ -19,7 +18,7 @@ namespace Landedex.Tests.Support
 
         public StandInServer(string url = null)
         {
-            Url = url ?? "http://127.0.0.1:" + FreePort();
+            Url = url ?? "http://127.0.0.1:" + EnvironmentUtility.GetFreeTcpPort();
             _app = Landedex.Stubs.Server.Program.Create(new[] { "--urls", Url });
             _app.StartAsync().GetAwaiter().GetResult();
         }
@@ -27,15 +26,6 @@ namespace Landedex.Tests.Support
         public string Url { get; }
 
         public Landedex.Stubs.Server.ServerState State => (Landedex.Stubs.Server.ServerState)_app.Services.GetService(typeof(Landedex.Stubs.Server.ServerState));
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
 
         public async Task<JObject> Send(HttpMethod method, string path, object body = null)
         {

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 
 namespace Landedex.Utilities
 {
@@ -50,6 +52,18 @@ namespace Landedex.Utilities
         public static int GetTweakEnvironmentVariable(string name, int defaultValue)
         {
             return int.TryParse(Environment.GetEnvironmentVariable(name), out int value) ? value : defaultValue;
+        }
+
+        /// <summary>
+        /// A loopback port that no one listens on at the time of the call.
+        /// </summary>
+        public static int GetFreeTcpPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
     }
 }
