@@ -206,15 +206,15 @@ namespace Landedex.HostAgent
                 await _cloud.AppHost.UpdateCloudAvailability(_cloud.Configuration.BuildCloudId, _cloud.GetAvailableWorkers(), _cloud.GetBusyWorkers());
             }
 
-            var tscRequestReceived = _cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
-            var winner = await Task.WhenAny(tscRequestReceived.Task, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
+            var tcsRequestReceived = _cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
+            var winner = await Task.WhenAny(tcsRequestReceived.Task, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
             _cancellationToken.ThrowIfCancellationRequested();
-            if (winner != tscRequestReceived.Task)
+            if (winner != tcsRequestReceived.Task)
             {
                 return;
             }
 
-            var job = tscRequestReceived.Task.Result;
+            var job = tcsRequestReceived.Task.Result;
             LogInfo("Received job message: WorkerId={0}, JobId={1}, JobName={2}, JobTimeout={3}, ImageName={4}",
                 job.WorkerId, job.JobId, job.JobName, job.JobTimeout, job.ImageName);
 
@@ -247,33 +247,33 @@ namespace Landedex.HostAgent
 
             LogInfo("Waiting worker for {0} seconds to start job {1}...", _cloud.GetJobStartTimeout(), jobId);
 
-            var tscJobStarted = _cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
-            var tscDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+            var tcsJobStarted = _cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
+            var tcsDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
             using var waitCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
             var agentEnded = WaitForAgentEnd(waitCancellation.Token);
 
-            var winner = await Task.WhenAny(tscJobStarted.Task, tscDecommissioned.Task, agentEnded, Task.Delay(timeoutMs, _cancellationToken));
+            var winner = await Task.WhenAny(tcsJobStarted.Task, tcsDecommissioned.Task, agentEnded, Task.Delay(timeoutMs, _cancellationToken));
             waitCancellation.Cancel();
             _cancellationToken.ThrowIfCancellationRequested();
 
-            if (winner == tscJobStarted.Task)
+            if (winner == tcsJobStarted.Task)
             {
                 LogInfo("Job {0} has started successfully.", jobId);
                 await SetStatus(WorkerStatus.Busy);
                 return;
             }
 
-            tscJobStarted.TrySetCanceled();
-            if (winner == tscDecommissioned.Task || winner == agentEnded)
+            tcsJobStarted.TrySetCanceled();
+            if (winner == tcsDecommissioned.Task || winner == agentEnded)
             {
                 LogInfo("Job {0} has finished or worker decommissioned while being started.", jobId);
-                tscDecommissioned.TrySetCanceled();
+                tcsDecommissioned.TrySetCanceled();
                 await SetStatus(WorkerStatus.Recreate);
                 return;
             }
 
             // The start message may have been missed, so the server's word decides.
-            tscDecommissioned.TrySetCanceled();
+            tcsDecommissioned.TrySetCanceled();
             string jobStatus;
             try
             {
@@ -306,21 +306,21 @@ namespace Landedex.HostAgent
 
             if (remainingTime.TotalMilliseconds > 0)
             {
-                var tscDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+                var tcsDecommissioned = _cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
                 using var waitCancellation = CancellationTokenSource.CreateLinkedTokenSource(_cancellationToken);
                 var agentEnded = WaitForAgentEnd(waitCancellation.Token);
 
-                var winner = await Task.WhenAny(tscDecommissioned.Task, agentEnded, Task.Delay(remainingTime, _cancellationToken));
+                var winner = await Task.WhenAny(tcsDecommissioned.Task, agentEnded, Task.Delay(remainingTime, _cancellationToken));
                 waitCancellation.Cancel();
                 _cancellationToken.ThrowIfCancellationRequested();
 
-                if (winner == tscDecommissioned.Task)
+                if (winner == tcsDecommissioned.Task)
                 {
                     LogInfo("Job {0} has finished or worker decommissioned.", jobId);
                 }
                 else
                 {
-                    tscDecommissioned.TrySetCanceled();
+                    tcsDecommissioned.TrySetCanceled();
                     LogInfo(winner == agentEnded ? "Build agent of job {0} has ended." : "Job {0} has not finished in time.", jobId);
                 }
             }

@@ -88,7 +88,7 @@ namespace Landedex.HostAgent.HyperV
             }
 
             //Add an array of key/value pairs to a virtual machine.
-            string virtualMachineName = ".";
+            string virtualMachineHost = ".";
             if (string.IsNullOrEmpty(vmName))
             {
                 throw new ArgumentNullException("virtualMachineName");
@@ -108,7 +108,7 @@ namespace Landedex.HostAgent.HyperV
 
             try
             {
-                ManagementScope scope = new ManagementScope(String.Format("\\\\{0}\\root\\virtualization\\v2", virtualMachineName));
+                ManagementScope scope = new ManagementScope(String.Format("\\\\{0}\\root\\virtualization\\v2", virtualMachineHost));
 
                 ManagementPath path = new ManagementPath("Msvm_VirtualSystemManagementService");
                 using (ManagementClass virtualSystemManagementServiceClass = new ManagementClass(scope, path, null))
@@ -121,7 +121,7 @@ namespace Landedex.HostAgent.HyperV
 
                     if (virtualSystemManagementService == null)
                     {
-                        throw new Exception(string.Format("Hyper-V Host ({0}) Management Object Instance was not found in WMI.", virtualMachineName));
+                        throw new Exception(string.Format("Hyper-V Host ({0}) Management Object Instance was not found in WMI.", virtualMachineHost));
                     }
 
                     string virtualMachinePath = null;
@@ -138,7 +138,7 @@ namespace Landedex.HostAgent.HyperV
 
                         if (virtualMachinePath == null)
                         {
-                            throw new Exception(string.Format("Virtual Machine ({0}) WMI instance was not found on the Hyper-V Host {1}.", vmName, virtualMachineName));
+                            throw new Exception(string.Format("Virtual Machine ({0}) WMI instance was not found on the Hyper-V Host {1}.", vmName, virtualMachineHost));
                         }
                     }
 
@@ -366,7 +366,7 @@ namespace Landedex.HostAgent.HyperV
             }
 
             //Remove an array of key/value pairs to a virtual machine.
-            string virtualMachineName = ".";
+            string virtualMachineHost = ".";
             if (string.IsNullOrEmpty(vmName))
             {
                 throw new ArgumentNullException("vmName");
@@ -382,7 +382,7 @@ namespace Landedex.HostAgent.HyperV
                 throw new ArgumentException("itemsToRemove cannot contain more than 128 items");
             }
 
-            ManagementScope scope = new ManagementScope(String.Format("\\\\{0}\\root\\virtualization\\v2", virtualMachineName));
+            ManagementScope scope = new ManagementScope(String.Format("\\\\{0}\\root\\virtualization\\v2", virtualMachineHost));
             ManagementPath path = new ManagementPath("Msvm_VirtualSystemManagementService");
 
             ManagementClass virtualSystemManagementServiceClass = null;
@@ -400,7 +400,7 @@ namespace Landedex.HostAgent.HyperV
 
                 if (virtualSystemManagementService == null)
                 {
-                    throw new Exception(string.Format("Hyper-V Host ({0}) Management Object Instance was not found in WMI.", virtualMachineName));
+                    throw new Exception(string.Format("Hyper-V Host ({0}) Management Object Instance was not found in WMI.", virtualMachineHost));
                 }
 
                 string virtualMachinePath = null;
@@ -418,7 +418,7 @@ namespace Landedex.HostAgent.HyperV
 
                 if (virtualMachinePath == null)
                 {
-                    throw new Exception(string.Format("Virtual Machine ({0}) WMI instance was not found on the Hyper-V Host {1}.", vmName, virtualMachineName));
+                    throw new Exception(string.Format("Virtual Machine ({0}) WMI instance was not found on the Hyper-V Host {1}.", vmName, virtualMachineHost));
                 }
 
                 string[] dataItems = new string[itemsToRemove.Length];
@@ -466,7 +466,7 @@ namespace Landedex.HostAgent.HyperV
             {
                 if (virtualSystemManagementServiceClass != null)
                 {
-                    ((ManagementObject)virtualSystemManagementServiceClass).Dispose();
+                    virtualSystemManagementServiceClass.Dispose();
                 }
 
                 if (virtualSystemManagementService != null)

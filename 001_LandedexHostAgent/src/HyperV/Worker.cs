@@ -358,10 +358,10 @@ namespace Landedex.HostAgent.HyperV
                     bool kvpReady = false;
 
                     // Wait for 'custom image' or 'CreateIdleWorker' job to finish
-                    TaskCompletionSource<string> tscWorkerDecommissioned = null;
+                    TaskCompletionSource<string> tcsWorkerDecommissioned = null;
                     if (this.Metadata.CustomImage || this.Metadata.CreateIdleWorker)
                     {
-                        tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(this.Metadata.WorkerId, _cancellationToken);
+                        tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(this.Metadata.WorkerId, _cancellationToken);
                     }
 
                     // Wait while worker receives job assignment request
@@ -386,19 +386,19 @@ namespace Landedex.HostAgent.HyperV
                         List<Task> tasks = new List<Task> { Task.Delay(TimeSpan.FromSeconds(1), _cancellationToken) };
 
                         // Wait for the job to be started
-                        if (tscWorkerDecommissioned != null)
+                        if (tcsWorkerDecommissioned != null)
                         {
-                            tasks.Add(tscWorkerDecommissioned.Task);
+                            tasks.Add(tcsWorkerDecommissioned.Task);
                         }
 
                         var task = await Task.WhenAny(tasks.ToArray());
 
                         // Custom image: check for decommission job or timeout
-                        if (tscWorkerDecommissioned != null && task == tscWorkerDecommissioned.Task)
+                        if (tcsWorkerDecommissioned != null && task == tcsWorkerDecommissioned.Task)
                         {
                             LogInfo("Job finished or worker decommissioned before non-preheated worker's KVP started");
 
-                            tscWorkerDecommissioned.TrySetCanceled();
+                            tcsWorkerDecommissioned.TrySetCanceled();
                             break;
                         }
                     }
@@ -413,7 +413,7 @@ namespace Landedex.HostAgent.HyperV
                         if (this.Metadata.CustomImage || this.Metadata.CreateIdleWorker)
                         {
                             LogInfo("Linux guest KVP service has not started (custom image or non-preheated mode).");
-                            tscWorkerDecommissioned.TrySetCanceled();
+                            tcsWorkerDecommissioned.TrySetCanceled();
 
                             await RevertToDefaultWorker();
                             return;
@@ -469,10 +469,10 @@ namespace Landedex.HostAgent.HyperV
             bool workerStarted = false;
 
             // Wait for 'custom image' or 'CreateIdleWorker' job to finish
-            TaskCompletionSource<string> tscWorkerDecommissioned = null;
+            TaskCompletionSource<string> tcsWorkerDecommissioned = null;
             if (this.Metadata.CustomImage || this.Metadata.CreateIdleWorker)
             {
-                tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(this.Metadata.WorkerId, _cancellationToken);
+                tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(this.Metadata.WorkerId, _cancellationToken);
             }
 
             // Wait while worker receives job assignment request
@@ -499,15 +499,15 @@ namespace Landedex.HostAgent.HyperV
                 List<Task> tasks = new List<Task> { Task.Delay(TimeSpan.FromSeconds(1), _cancellationToken) };
 
                 // Wait for the job to be started
-                if (tscWorkerDecommissioned != null)
+                if (tcsWorkerDecommissioned != null)
                 {
-                    tasks.Add(tscWorkerDecommissioned.Task);
+                    tasks.Add(tcsWorkerDecommissioned.Task);
                 }
 
                 var task = await Task.WhenAny(tasks.ToArray());
 
                 // Custom image: check for decommission job or timeout
-                if (tscWorkerDecommissioned != null && task == tscWorkerDecommissioned.Task)
+                if (tcsWorkerDecommissioned != null && task == tcsWorkerDecommissioned.Task)
                 {
                     LogInfo("Job finished or worker decommissioned before non-preheated worker started");
                     break;
@@ -550,7 +550,7 @@ namespace Landedex.HostAgent.HyperV
                         LogError("Error starting worker job: {0}", ex.Message);
 
                         // Cancel custom image event handler
-                        tscWorkerDecommissioned.TrySetCanceled();
+                        tcsWorkerDecommissioned.TrySetCanceled();
 
                         await RevertToDefaultWorker();
                     }
@@ -564,7 +564,7 @@ namespace Landedex.HostAgent.HyperV
             {
                 // Recreate worker again using default image
                 LogError("Worker VM has not started (custom image or non-preheated mode).");
-                tscWorkerDecommissioned.TrySetCanceled();
+                tcsWorkerDecommissioned.TrySetCanceled();
 
                 await RevertToDefaultWorker();
             }
@@ -589,8 +589,8 @@ namespace Landedex.HostAgent.HyperV
             }
 
             // Wait while worker receives job assignment request
-            TaskCompletionSource<HostAgentJobRequest> tscRequestReceived = cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
-            var requestReceivedTask = tscRequestReceived.Task;
+            TaskCompletionSource<HostAgentJobRequest> tcsRequestReceived = cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
+            var requestReceivedTask = tcsRequestReceived.Task;
             var task = await Task.WhenAny(requestReceivedTask, Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken));
 
             if (task == requestReceivedTask)
@@ -659,8 +659,7 @@ namespace Landedex.HostAgent.HyperV
 
                         foreach (var part in parts)
                         {
-                            Type myType = typeof(WorkerConfiguration);
-                            var prop = myType.GetProperty(part[0].Trim());
+                            var prop = typeof(WorkerConfiguration).GetProperty(part[0].Trim());
                             if (prop != null)
                             {
                                 // Only numeric and boolean VM settings can be supplied by a job;
@@ -713,13 +712,13 @@ namespace Landedex.HostAgent.HyperV
             else if (IsConfigurationChanged())
             {
                 LogInfo("Worker configuration changed. Re-creating worker...");
-                tscRequestReceived.TrySetCanceled();
+                tcsRequestReceived.TrySetCanceled();
                 await SetStatus(WorkerStatus.Recreate);
             }
             else if (task.IsCanceled)
             {
                 // Just to release resources
-                tscRequestReceived.TrySetCanceled();
+                tcsRequestReceived.TrySetCanceled();
             }
         }
 
@@ -730,10 +729,10 @@ namespace Landedex.HostAgent.HyperV
             string jobId = Metadata.JobId;
             TimeSpan interval = Metadata.StatusUpdated.AddSeconds(cloud.GetJobStartTimeout()) - DateTime.Now;
             int intervalMs = interval.TotalMilliseconds > 0 ? Convert.ToInt32(interval.TotalMilliseconds) : 0;
-            var tscJobStartedOrWorkerJobStarted = cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
-            var tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
-            var jobStartedOrWorkerJobStartedTask = tscJobStartedOrWorkerJobStarted.Task;
-            var workerDecommissionedTask = tscWorkerDecommissioned.Task;
+            var tcsJobStartedOrWorkerJobStarted = cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
+            var tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+            var jobStartedOrWorkerJobStartedTask = tcsJobStartedOrWorkerJobStarted.Task;
+            var workerDecommissionedTask = tcsWorkerDecommissioned.Task;
             var task = await Task.WhenAny(jobStartedOrWorkerJobStartedTask, workerDecommissionedTask, Task.Delay(intervalMs, _cancellationToken));
 
             if (task == jobStartedOrWorkerJobStartedTask)
@@ -748,7 +747,7 @@ namespace Landedex.HostAgent.HyperV
                 LogInfo("Job {0} has finished or worker decommissioned while being started.", jobId);
 
                 // Cancel job started and timeout tasks
-                tscJobStartedOrWorkerJobStarted.TrySetCanceled();
+                tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
 
                 if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                 {
@@ -779,7 +778,7 @@ namespace Landedex.HostAgent.HyperV
                     LogInfo("Job {0} has started successfully (after checking job status).", jobId);
 
                     // Cancel job started and timeout tasks
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
 
                     await SetStatus(WorkerStatus.Busy);
                 }
@@ -788,8 +787,8 @@ namespace Landedex.HostAgent.HyperV
                     LogInfo("Job {0} has finished within check interval (after checking job status). Reverting worker...", jobId);
 
                     // Cancel job started and timeout tasks
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
 
                     if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                     {
@@ -808,8 +807,8 @@ namespace Landedex.HostAgent.HyperV
                     LogError("Guest OS has not started job {0} in {1} seconds. Re-creating worker...", jobId, cloud.GetJobStartTimeout());
 
                     // Cancel job started and timeout tasks
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
 
                     if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                     {
@@ -840,8 +839,8 @@ namespace Landedex.HostAgent.HyperV
             if (interval.TotalMilliseconds > 0)
             {
                 // Wait until the job finishes or the worker is decommissioned
-                var tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
-                var workerDecommissionedTask = tscWorkerDecommissioned.Task;
+                var tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+                var workerDecommissionedTask = tcsWorkerDecommissioned.Task;
 
                 var task = await Task.WhenAny(workerDecommissionedTask, Task.Delay(interval, _cancellationToken));
                 if (task == workerDecommissionedTask)
@@ -857,7 +856,7 @@ namespace Landedex.HostAgent.HyperV
                 else
                 {
                     LogError("Job {0} has not finished in {1} minutes. Reverting worker...", jobId, jobTimeout);
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
                 }
             }
 

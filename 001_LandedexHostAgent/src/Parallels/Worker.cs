@@ -330,12 +330,12 @@ namespace Landedex.HostAgent.Parallels
             LogInfo("Waiting for {0} seconds while created worker is online...", cloud.GetJobStartTimeout());
 
             bool workerStarted = false;
-            TaskCompletionSource<string> tscWorkerDecommissioned = null;
+            TaskCompletionSource<string> tcsWorkerDecommissioned = null;
             // Only custom-image or on-demand workers already have a job assigned at this point, so
             // only they listen for that job ending before the VM boots.
             if (Metadata.CustomImage || Metadata.CreateIdleWorker)
             {
-                tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+                tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
             }
             var expiryTime = DateTime.Now.AddSeconds(cloud.GetJobStartTimeout());
             // The VM is polled once a second until the job start timeout expires. The poll is cut
@@ -354,11 +354,11 @@ namespace Landedex.HostAgent.Parallels
                     Task.Delay(TimeSpan.FromSeconds(1), _cancellationToken)
                 };
 
-                if (tscWorkerDecommissioned != null)
-                    tasks.Add(tscWorkerDecommissioned.Task);
+                if (tcsWorkerDecommissioned != null)
+                    tasks.Add(tcsWorkerDecommissioned.Task);
 
                 var winner = await Task.WhenAny(tasks.ToArray());
-                if (tscWorkerDecommissioned != null && winner == tscWorkerDecommissioned.Task)
+                if (tcsWorkerDecommissioned != null && winner == tcsWorkerDecommissioned.Task)
                 {
                     LogInfo("Job finished or worker decommissioned before non-preheated worker started");
                     break;
@@ -383,7 +383,7 @@ namespace Landedex.HostAgent.Parallels
                         LogError("Error starting worker job: {0}", ex.Message);
                         // The decommission listener is cancelled so that the pending completion
                         // source does not linger before the next state.
-                        tscWorkerDecommissioned.TrySetCanceled();
+                        tcsWorkerDecommissioned.TrySetCanceled();
                         await RevertToDefaultWorker();
                     }
                 }
@@ -395,7 +395,7 @@ namespace Landedex.HostAgent.Parallels
             else if (Metadata.CustomImage || Metadata.CreateIdleWorker)
             {
                 LogError("Worker VM has not started (custom image or non-preheated mode).");
-                tscWorkerDecommissioned.TrySetCanceled();
+                tcsWorkerDecommissioned.TrySetCanceled();
                 await RevertToDefaultWorker();
             }
             else
@@ -421,9 +421,9 @@ namespace Landedex.HostAgent.Parallels
 
             // Each poll registers a listener and then waits up to 10 seconds, so configuration
             // changes are noticed between job requests.
-            TaskCompletionSource<HostAgentJobRequest> tscRequestReceived = cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
+            TaskCompletionSource<HostAgentJobRequest> tcsRequestReceived = cloud.AppHost.JobRequestReceived(Metadata.WorkerId, _cancellationToken);
 
-            var requestReceivedTask = tscRequestReceived.Task;
+            var requestReceivedTask = tcsRequestReceived.Task;
             var delayTask = Task.Delay(TimeSpan.FromSeconds(10), _cancellationToken);
 
             var winner = await Task.WhenAny(requestReceivedTask, delayTask);
@@ -514,7 +514,7 @@ namespace Landedex.HostAgent.Parallels
                 LogInfo("Worker configuration changed. Re-creating worker...");
                 // The pending listener is cancelled before leaving Ready so that no job request is
                 // taken by an abandoned registration.
-                tscRequestReceived.TrySetCanceled();
+                tcsRequestReceived.TrySetCanceled();
                 await SetStatus(WorkerStatus.Recreate);
             }
             else
@@ -522,8 +522,8 @@ namespace Landedex.HostAgent.Parallels
                 if (delayTask.IsCanceled)
                 {
                     // Sometimes the winner completes when the cancellation token was raised so just handle that
-                    // by finishing the pipe tsc
-                    tscRequestReceived.TrySetCanceled();
+                    // by finishing the pipe tcs
+                    tcsRequestReceived.TrySetCanceled();
                 }
             }
         }
@@ -542,11 +542,11 @@ namespace Landedex.HostAgent.Parallels
             // millisecond values other than -1.
             var jobStartTimeoutMs = remainingTime.TotalMilliseconds > 0 ? Convert.ToInt32(remainingTime.TotalMilliseconds) : 0;
             
-            TaskCompletionSource<bool> tscJobStartedOrWorkerJobStarted = cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
-            TaskCompletionSource<string> tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+            TaskCompletionSource<bool> tcsJobStartedOrWorkerJobStarted = cloud.AppHost.WorkerJobStarted(Metadata.WorkerId, _cancellationToken);
+            TaskCompletionSource<string> tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
 
-            Task<bool> jobStartedOrWorkerJobStartedTask = tscJobStartedOrWorkerJobStarted.Task;
-            Task<string> workerDecommissionedTask = tscWorkerDecommissioned.Task;
+            Task<bool> jobStartedOrWorkerJobStartedTask = tcsJobStartedOrWorkerJobStarted.Task;
+            Task<string> workerDecommissionedTask = tcsWorkerDecommissioned.Task;
 
             var winner = await Task.WhenAny(jobStartedOrWorkerJobStartedTask,
                 workerDecommissionedTask,
@@ -561,7 +561,7 @@ namespace Landedex.HostAgent.Parallels
             {
                 LogInfo("Job {0} has finished or worker decommissioned while being started.", jobId);
 
-                tscJobStartedOrWorkerJobStarted.TrySetCanceled();
+                tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
 
                 if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                 {
@@ -594,15 +594,15 @@ namespace Landedex.HostAgent.Parallels
                 if (jobStatus == "running")
                 {
                     LogInfo("Job {0} has started successfully (after checking job status).", jobId);
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
                     await SetStatus(WorkerStatus.Busy);
                 }
                 else if (jobStatus != "queued")
                 {
                     LogInfo("Job {0} has finished within check interval (after checking job status). Reverting worker...", jobId);
 
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
 
                     if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                     {
@@ -619,8 +619,8 @@ namespace Landedex.HostAgent.Parallels
                         jobId,
                         cloud.GetJobStartTimeout());
 
-                    tscJobStartedOrWorkerJobStarted.TrySetCanceled();
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsJobStartedOrWorkerJobStarted.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
 
                     if (Metadata.CustomImage || Metadata.CreateIdleWorker)
                     {
@@ -648,8 +648,8 @@ namespace Landedex.HostAgent.Parallels
             // skipped and the worker is reverted or recreated straight away.
             if (remainingTime.TotalMilliseconds > 0)
             {
-                var tscWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
-                var workerDecommissionedTask = tscWorkerDecommissioned.Task;
+                var tcsWorkerDecommissioned = cloud.AppHost.WorkerDecommissioned(Metadata.WorkerId, _cancellationToken);
+                var workerDecommissionedTask = tcsWorkerDecommissioned.Task;
 
                 var winner = await Task.WhenAny(workerDecommissionedTask, Task.Delay(remainingTime, _cancellationToken));
                 if (winner == workerDecommissionedTask)
@@ -659,7 +659,7 @@ namespace Landedex.HostAgent.Parallels
                 else
                 {
                     LogError("Job {0} has not finished in {1} minutes. Reverting worker...", jobId, jobTimeout);
-                    tscWorkerDecommissioned.TrySetCanceled();
+                    tcsWorkerDecommissioned.TrySetCanceled();
                 }
             }
 
