@@ -271,14 +271,14 @@ namespace Landedex.BuildWorkers.HyperV
 			SelectQuery vmquery = new SelectQuery(string.Format("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '{0}'", EscapeWql(virtualMachineName)));
 
 			ManagementObject vm = null;
-			ManagementObject exch = null;
+			ManagementObject kvpExchangeComponent = null;
 			try
 			{
 				using (ManagementObjectSearcher vmsearcher = new ManagementObjectSearcher(scope, vmquery))
 				{
-					foreach (ManagementObject vmw in vmsearcher.Get())
+					foreach (ManagementObject managementObject in vmsearcher.Get())
 					{
-						vm = vmw;
+						vm = managementObject;
 						// Dispose outside of using block
 						break;
 					}
@@ -289,25 +289,25 @@ namespace Landedex.BuildWorkers.HyperV
 
 				// The WQL association query needs the machine's full object path between the
 				// braces, which is what ToString gives for a ManagementObject.
-				RelatedObjectQuery exchq = new RelatedObjectQuery(
+				RelatedObjectQuery relatedQuery = new RelatedObjectQuery(
 					"Associators of {" + vm.ToString() +
 					"} Where AssocClass=Msvm_SystemDevice ResultClass=Msvm_KvpExchangeComponent");
 
-				using (ManagementObjectSearcher ekvp = new ManagementObjectSearcher(scope, exchq))
+				using (ManagementObjectSearcher kvpSearcher = new ManagementObjectSearcher(scope, relatedQuery))
 				{
-					foreach (ManagementObject exchw in ekvp.Get())
+					foreach (ManagementObject managementObject in kvpSearcher.Get())
 					{
-						exch = exchw;
+						kvpExchangeComponent = managementObject;
 						// Dispose outside of using block
 						break;
 					}
 
-					if (exch == null)
+					if (kvpExchangeComponent == null)
 						throw new System.Exception(string.Format("Virtual Machine ({0}) KVPExchangeComponent items were not found.", virtualMachineName));
 
 					// Throws ArgumentNullException when the property is null, for example when the
 					// guest has published nothing yet.
-					return TranslateKVPDataItems(exch.Properties[exchangeItemsName].Value as string[]);
+					return TranslateKVPDataItems(kvpExchangeComponent.Properties[exchangeItemsName].Value as string[]);
 				}
 			}
 			finally
@@ -315,8 +315,8 @@ namespace Landedex.BuildWorkers.HyperV
 				// Cleanup
 				if (vm != null)
 					vm.Dispose();
-				if (exch != null)
-					exch.Dispose();
+				if (kvpExchangeComponent != null)
+					kvpExchangeComponent.Dispose();
 			}
 		}
 
@@ -327,8 +327,8 @@ namespace Landedex.BuildWorkers.HyperV
 				throw new System.ArgumentNullException("virtualMachineName");
 
 			ManagementObject vm = null;
-			ManagementObject hostExchi = null;
-			ManagementObject hostSettingsi = null;
+			ManagementObject kvpExchangeComponent = null;
+			ManagementObject kvpExchangeComponentSetting = null;
 			try
 			{
 				ManagementScope scope = new ManagementScope(string.Format(@"\\{0}\root\virtualization\v2", serverName));
@@ -336,9 +336,9 @@ namespace Landedex.BuildWorkers.HyperV
 
 				using (ManagementObjectSearcher vmsearcher = new ManagementObjectSearcher(scope, vmquery))
 				{
-					foreach (ManagementObject vmw in vmsearcher.Get())
+					foreach (ManagementObject managementObject in vmsearcher.Get())
 					{
-						vm = vmw;
+						vm = managementObject;
 						// Exit foreach loop WITHOUT disposing, outside of using block
 						break;
 					}
@@ -347,39 +347,39 @@ namespace Landedex.BuildWorkers.HyperV
 						throw new System.Exception(string.Format("Virtual Machine ({0}) WMI instance was not found on the Hyper-V Host {1}.", virtualMachineName, serverName));
 				}
 
-				foreach (ManagementObject hostExch in vm.GetRelated("Msvm_KvpExchangeComponent"))
+				foreach (ManagementObject instance in vm.GetRelated("Msvm_KvpExchangeComponent"))
 				{
-					hostExchi = hostExch;
+					kvpExchangeComponent = instance;
 					// Exit foreach loop WITHOUT disposing, outside of using block
 					break;
 				}
 
-				if (hostExchi == null)
+				if (kvpExchangeComponent == null)
 					throw new System.Exception(string.Format("Virtual Machine ({0}) KVPExchangeComponent Host item was not found.", virtualMachineName));
 
-				foreach (ManagementObject hostSettings in hostExchi.GetRelated("Msvm_KvpExchangeComponentSettingData"))
+				foreach (ManagementObject instance in kvpExchangeComponent.GetRelated("Msvm_KvpExchangeComponentSettingData"))
 				{
-					hostSettingsi = hostSettings;
+					kvpExchangeComponentSetting = instance;
 					// Exit foreach loop WITHOUT disposing, outside of using block
 					break;
 				}
 
-				if (hostSettingsi == null)
+				if (kvpExchangeComponentSetting == null)
 					throw new System.Exception(string.Format("Virtual Machine ({0}) KVPExchangeComponentSettingData Host item was not found.", virtualMachineName));
 
 				// HostExchangeItems is read from the setting data tied to the exchange component,
 				// not from the component itself.
-				return TranslateKVPDataItems(hostSettingsi.Properties["HostExchangeItems"].Value as string[]);
+				return TranslateKVPDataItems(kvpExchangeComponentSetting.Properties["HostExchangeItems"].Value as string[]);
 			}
 			finally
 			{
 				// Cleanup
 				if (vm != null)
 					vm.Dispose();
-				if (hostExchi != null)
-					hostExchi.Dispose();
-				if (hostSettingsi != null)
-					hostSettingsi.Dispose();
+				if (kvpExchangeComponent != null)
+					kvpExchangeComponent.Dispose();
+				if (kvpExchangeComponentSetting != null)
+					kvpExchangeComponentSetting.Dispose();
 			}
 		}
 
