@@ -13,7 +13,7 @@ namespace Landedex.Tests.Support
     public static class BuildAgentProcess
     {
         public static string AgentPath => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..",
-            "003_LandedexBuildAgentService", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0", "Landedex.BuildAgent.Service.dll"));
+            "Landedex.BuildAgent.Service", "bin", Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))), "net10.0", "Landedex.BuildAgent.Service.dll"));
 
         public static async Task<(int ExitCode, string Output)> Run(string serverUrl, string workerId, string home, string mode = "Process", IDictionary<string, string> environment = null)
         {
